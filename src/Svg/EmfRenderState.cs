@@ -1,0 +1,405 @@
+namespace Svg
+{
+	using System;
+	using System.Collections.Generic;
+	using System.Drawing;
+	using System.Drawing.Imaging;
+	using System.Globalization;
+	using System.Runtime.InteropServices;
+	using System.Text;
+	using NorvoZo.Export.Structs;
+
+	/// <summary>
+	/// Represents an SVG colored <i>brush</i> element.
+	/// </summary>
+	/// <seealso href="https://w3c.github.io/svgwg/svg2-draft/painting.html#SolidColorElement">SVG 2 Painting: Filling, Stroking and Marker Symbols</seealso>
+	internal class EmfRenderState
+	{
+		#region Fields
+		/// <summary>
+		/// Color for filling the EMF canvas.
+		/// </summary>
+		private Color fillColor;
+
+		/// <summary>
+		/// Specifies whether the color set by <see cref="SetFillColor" /> should be used.
+		/// </summary>
+		private bool usesFill;
+
+		/// <summary>
+		/// Color for filling dynamic text in the EMF canvas.
+		/// </summary>
+		private Color textColor;
+
+		/// <summary>
+		/// List of GDI+ objects that are currently held in the internal metafile.
+		/// </summary>
+		private readonly Dictionary<uint, BrushEntry> objects = new Dictionary<uint, BrushEntry>();
+
+		/// <summary>
+		/// Scale factor of the EMF canvas.
+		/// </summary>
+		private PointF worldScale = new PointF(1.0f, 1.0f);
+
+		/// <summary>
+		/// The index of the brush that was selected last.
+		/// </summary>
+		private int selectedBrush = -1;
+
+		/// <summary>
+		/// Current Cumulative bounding box of all drawing operations.
+		/// </summary>
+		private RectangleF bounds = RectangleF.Empty;
+		#endregion
+
+		#region Constructors and Destructors
+		/// <summary>
+		/// Initializes a new instance of the <see cref="EmfRenderState" /> class.
+		/// </summary>
+		internal EmfRenderState()
+		{
+			// Registering stock objects
+			objects.Add(0x80000001, new BrushEntry(Color.LightGray, BrushEntry.BrushKind.Solid));
+			objects.Add(0x80000002, new BrushEntry(Color.Gray, BrushEntry.BrushKind.Solid));
+			objects.Add(0x80000003, new BrushEntry(Color.DarkGray, BrushEntry.BrushKind.Solid));
+			objects.Add(0x80000004, new BrushEntry(Color.Black, BrushEntry.BrushKind.Solid));
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="EmfRenderState" /> class.
+		/// </summary>
+		/// <param name="color">Default fill color.</param>
+		/// <param name="scaleFactor">Scale factor.</param>
+		internal EmfRenderState(Color color, PointF scaleFactor)
+		{
+			// Register default color
+			fillColor = color;
+			worldScale = scaleFactor;
+		}
+		#endregion
+
+		#region Public Properties
+
+		/// <summary>
+		/// Gets or sets the current scale factor.
+		/// </summary>
+		/// <value>
+		/// The current scale factor.
+		/// </value>
+		internal PointF WorldScale
+		{
+			get { return worldScale; }
+			set { worldScale = value; }
+		}
+
+		/// <summary>
+		/// Gets or sets the value indicating whether the color set by <see cref="SetFillColor" /> is used.
+		/// </summary>
+		/// <value>
+		///   <c>true</c> if that color is used; otherwise, <c>false</c>.
+		/// </value>
+		internal bool UsesFill
+		{
+			get { return usesFill; }
+			set { usesFill = value; }
+		}
+
+		/// <summary>
+		/// Gets the cumulative bounding box of all drawing instances.
+		/// </summary>
+		/// <value>
+		/// The current cumulative bounding box of all drawing instances.
+		/// </value>
+		internal RectangleF Bounds
+		{
+			get { return bounds; }
+		}
+		#endregion
+
+		#region Public Methods
+
+		/// <summary>
+		/// Computes the bounding box from an EMF record.
+		/// </summary>
+		/// <param name="emfDataPointer">Pointer to EMF data block in memory.</param>
+		internal void ComputeBounds(nint emfDataPointer)
+		{
+			var record = (FrameRecord)Marshal.PtrToStructure(emfDataPointer, typeof(FrameRecord));
+			bounds = record.Bitmap.Bounds.Scale(this.worldScale).Normalize();
+		}
+
+		/// <summary>
+		/// Registers a brush whose alpha value is derived from a monochrome bitmap.
+		/// </summary>
+		/// <param name="emfDataPointer">Pointer to EMF data block in memory.</param>
+		internal void ApplyBitmapMask(IntPtr emfDataPointer)
+		{
+			var bitmap = (PolygonRecord)Marshal.PtrToStructure(emfDataPointer, typeof(PolygonRecord));
+			const int width = 1;
+			const int recordHeaderSize = 0x00000008;
+
+			var info = (LogPenRecord)Marshal.PtrToStructure(
+				emfDataPointer + (int)bitmap.Count - recordHeaderSize, typeof(LogPenRecord)
+			);
+			var counter = 0;
+
+			if (info.Pen == PenStyle.Dash)
+			{
+				var alignedWidth = ((int)info.Width * (ushort)info.Pen + 31 & ~31) >> 3;
+				var pixel = emfDataPointer + (int)bitmap.Offset - recordHeaderSize;
+				for (var h = 0; h < bitmap.Reserved; h += alignedWidth)
+				{
+					var bits = (byte)Marshal.PtrToStructure(pixel + h * width, typeof(byte));
+					for (var w = 0; w < info.Width; w++)
+					{
+						if ((bits & (1 << w)) > 0)
+							counter++;
+					}
+				}
+				AddAlphaBrush(bitmap.Bounds, (short)Math.Min(255.0, 256.0 - ((double)counter / (info.Width * info.Height)) * 256));
+			}
+		}
+
+		/// <summary>
+		/// Registers SVG colored brush.
+		/// </summary>
+		/// <param name="emfDataPointer">Pointer to EMF data block in memory.</param>
+		internal void SetFillColor(nint emfDataPointer)
+		{
+			var record = (ColorRecord)Marshal.PtrToStructure(emfDataPointer, typeof(ColorRecord));
+
+			textColor = record.Color.ToColor();
+			usesFill = true;
+		}
+
+		/// <summary>
+		/// Registers a brush SVG <i>solid-color</i> element.
+		/// </summary>
+		/// <param name="emfDataPointer">Pointer to EMF data block in memory.</param>
+		internal void AddBrush(nint emfDataPointer)
+		{
+			var record = (PenRecord)Marshal.PtrToStructure(emfDataPointer, typeof(PenRecord));
+
+			// EmfPlusBrushTypeSolidColor
+			if (record.Data.Type == 0)
+			{
+				objects.Add(record.Size,
+					new BrushEntry(record.Data.Color.ToColor(), BrushEntry.BrushKind.Solid)
+				);
+			}
+		}
+
+		/// <summary>
+		/// Selects an SVG brush.
+		/// </summary>
+		/// <param name="emfDataPointer">Pointer to EMF data block in memory.</param>
+		internal void SelectBrush(nint emfDataPointer)
+		{
+			var index = (uint)Marshal.PtrToStructure(emfDataPointer, typeof(uint));
+
+			if (objects.ContainsKey(index))
+			{
+				var obj = objects[index];
+				// EmfPlusObjectTypeBrush
+				if (obj.Kind == BrushEntry.BrushKind.Solid)
+				{
+					fillColor = (Color)obj.Value;
+					selectedBrush = (int)index;
+					usesFill = false;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Deletes an SVG brush.
+		/// </summary>
+		/// <param name="emfDataPointer">Pointer to EMF data block in memory.</param>
+		internal bool RemoveBrush(nint emfDataPointer)
+		{
+			var index = (uint)Marshal.PtrToStructure(emfDataPointer, typeof(uint));
+
+			if (objects.ContainsKey(index))
+			{
+				objects.Remove(index);
+				this.selectedBrush = -1;
+				return true;
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Handles transformations in EMF.
+		/// </summary>
+		/// <param name="emfDataPointer">Pointer to EMF data block in memory.</param>
+		/// <param name="type">Enumerated constant that indicates the record type.</param>
+		internal void ApplyWorldTransform(nint emfDataPointer, EmfPlusRecordType type)
+		{
+			var transMatrix = ((RecordHandlers)Marshal.PtrToStructure(
+					emfDataPointer, typeof(RecordHandlers)
+				)).Matrix;
+
+			var scaleFactor = worldScale;
+
+			switch (type)
+			{
+				// EmfPlusRecordTypeModifyWorldTransform
+				case EmfPlusRecordType.EmfModifyWorldTransform:
+					scaleFactor.X *= transMatrix.M11;
+					scaleFactor.Y *= transMatrix.M22;
+					break;
+				// EmfPlusRecordTypeSetWorldTransform
+				case EmfPlusRecordType.SetWorldTransform:
+					scaleFactor.X = transMatrix.M11;
+					scaleFactor.Y = transMatrix.M22;
+					break;
+				// EmfPlusRecordTypeMultiplyWorldTransform
+				case EmfPlusRecordType.MultiplyWorldTransform:
+					scaleFactor.X *= transMatrix.M11;
+					scaleFactor.Y *= transMatrix.M22;
+					break;
+			}
+
+			worldScale = scaleFactor;
+		}
+
+		/// <summary>
+		/// Gets the XML markup representation of the current fill attribute.
+		/// </summary>
+		/// <returns>The XML string representation of the <i>fill</i> attribute.</returns>
+		internal string ToSvgFillAttribute()
+		{
+			var strAppend = new StringBuilder("fill=\"rgb(");
+
+			var colorMer = this.usesFill ? this.textColor : this.fillColor;
+			strAppend.Append(colorMer.R.ToString() + ","
+				+ colorMer.G.ToString() + ","
+				+ colorMer.B.ToString() + ")\""
+			);
+
+			if (!usesFill && colorMer.A < 255)
+			{
+				strAppend.Append(" fill-opacity=\""
+					+ (colorMer.A / 255.0f).ToString(new CultureInfo("en-US"))
+					+ "\""
+				);
+			}
+
+			return strAppend.ToString();
+		}
+
+		/// <summary>
+		/// Gets the XML markup representation of the current fill attribute.
+		/// </summary>
+		/// <returns>The XML string representation of the <i>style</i> attribute.</returns>
+		internal string ToSvgStyleAttribute()
+		{
+			var strAppend = new StringBuilder("style=\"fill:rgb(");
+
+			var colorMer = this.usesFill ? this.textColor : this.fillColor;
+
+			strAppend.Append(colorMer.R.ToString() + ","
+				+ colorMer.G.ToString() + ","
+				+ colorMer.B.ToString() + ")\""
+			);
+
+			return strAppend.ToString();
+		}
+		#endregion
+
+		#region Private Methods
+
+		/// <summary>
+		/// Registers a uniform brush SVG <i>solid-color</i> element.
+		/// </summary>
+		/// <param name="bitmapDataPointer">Bitmap image index number in the EMF+ store.</param>
+		/// <param name="colorAlpha">An alpha value.</param>
+		private void AddAlphaBrush(uint bitmapDataPointer, short colorAlpha)
+		{
+			// Register brush with alpha channel
+			if (selectedBrush >= 0)
+			{
+				if (objects.ContainsKey((uint)selectedBrush))
+				{
+					var obj = objects[(uint)selectedBrush];
+					// EmfPlusObjectTypeBrush
+					if (obj.Kind == BrushEntry.BrushKind.Solid)
+					{
+						var sourceColor = (Color)obj.Value;
+
+						objects.Add(bitmapDataPointer,
+							new BrushEntry(Color.FromArgb(colorAlpha, sourceColor), BrushEntry.BrushKind.Solid)
+						);
+					}
+				}
+			}
+		}
+		#endregion
+	}
+
+	/// <summary>
+	/// Represents a GDI+ object to be processed.
+	/// </summary>
+	internal class BrushEntry
+	{
+		#region Fields
+		/// <summary>
+		/// Object type.
+		/// </summary>
+		private readonly BrushEntry.BrushKind kind;
+
+		/// <summary>
+		/// Object instance.
+		/// </summary>
+		private readonly object value;
+		#endregion
+
+		#region Constructors and Destructors
+		/// <summary>
+		/// Initializes a new instance of the <see cref="BrushEntry" /> class.
+		/// </summary>
+		/// <param name="brush">Brush object.</param>
+		/// <param name="type">Object type.</param>
+		internal BrushEntry(object brush, BrushEntry.BrushKind type)
+		{
+			this.value = brush;
+			this.kind = type;
+		}
+
+		/// <summary>
+		/// Type of an EMF+ object.
+		/// </summary>
+		internal enum BrushKind
+		{
+			/// <summary>
+			/// Solid brush object.
+			/// </summary>
+			Solid,
+		}
+		#endregion
+
+		#region Public Properties
+
+		/// <summary>
+		/// Gets the brush object.
+		/// </summary>
+		/// <value>
+		/// The brush object.
+		/// </value>
+		internal object Value
+		{
+			get { return this.value; }
+		}
+
+		/// <summary>
+		/// Gets the value indicating the type of the current object instance.
+		/// </summary>
+		/// <value>
+		/// Specifies the type of the current object instance.
+		/// </value>
+		internal BrushEntry.BrushKind Kind
+		{
+			get { return this.kind; }
+		}
+		#endregion
+	}
+}
