@@ -90,10 +90,10 @@ namespace NorvoZo
             // Percentage offsets are added to the bounds origin. Absolute ones are used as they
             // are.
             float x = (RegionX.Amount.Unit == App.Svg.Length.LengthUnit.Percent
-                ? filterPathBounds.X : 0) + App.Svg.SvgHelper.ToPixels(RegionX, filterPathBounds.X, fontSize);
+                ? filterPathBounds.X : 0) + App.Svg.SvgHelper.ToPixels(RegionX, filterPathBounds.Width, fontSize);
 
             float y = (RegionY.Amount.Unit == App.Svg.Length.LengthUnit.Percent
-                ? filterPathBounds.Y : 0) + App.Svg.SvgHelper.ToPixels(RegionY, filterPathBounds.Y, fontSize);
+                ? filterPathBounds.Y : 0) + App.Svg.SvgHelper.ToPixels(RegionY, filterPathBounds.Height, fontSize);
 
             // Percentages resolve against the bounds size, so the default 100% gives the full
             // bounds width.

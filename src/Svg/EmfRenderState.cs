@@ -7,7 +7,7 @@ namespace Svg
 	using System.Globalization;
 	using System.Runtime.InteropServices;
 	using System.Text;
-	using NorvoZo.Export.Structs;
+	using static NorvoZo.Export.Structs;
 
 	/// <summary>
 	/// Represents an SVG colored <i>brush</i> element.
@@ -181,7 +181,7 @@ namespace Svg
 			var record = (PenRecord)Marshal.PtrToStructure(emfDataPointer, typeof(PenRecord));
 
 			// EmfPlusBrushTypeSolidColor
-			if (record.Data.Type == 0)
+			if (record.Data.Class == 0)
 			{
 				objects.Add(record.Size,
 					new BrushEntry(record.Data.Color.ToColor(), BrushEntry.BrushKind.Solid)

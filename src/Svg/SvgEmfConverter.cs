@@ -118,19 +118,19 @@ namespace Svg
                     (CurrentGroup.CurrentElement as PathElement).CloseSegment();
                     break;
                 case EmfPlusRecordType.EmfLineTo:
-                    (CurrentGroup.CurrentElement as PathElement).CurrentSegment.LineTo(data, renderState);
+                    (CurrentGroup.CurrentElement as PathElement).CurrentSegment.AddLineSegment(data, renderState);
                     break;
                 case EmfPlusRecordType.EmfPolyPolygon16:
                     (CurrentGroup.CurrentElement as ShapeElement).ReadIndexedPolygon(data, renderState);
                     break;
                 case EmfPlusRecordType.EmfPolyBezier16:
-                    (CurrentGroup.CurrentElement as PathElement).CurrentSegment.AddBeziers(data, renderState);
+                    (CurrentGroup.CurrentElement as PathElement).CurrentSegment.AddCubicCurves(data, renderState);
                     break;
                 case EmfPlusRecordType.EmfPolyBezierTo16:
-                    (CurrentGroup.CurrentElement as PathElement).CurrentSegment.AddBeziersTo(data, renderState);
+                    (CurrentGroup.CurrentElement as PathElement).CurrentSegment.AddCurveRun(data, renderState);
                     break;
                 case EmfPlusRecordType.EmfPolylineTo16:
-                    (CurrentGroup.CurrentElement as PathElement).CurrentSegment.AddLines(data, renderState);
+                    (CurrentGroup.CurrentElement as PathElement).CurrentSegment.AddPointSequence(data, renderState);
                     break;
                 case EmfPlusRecordType.EmfPolygon16:
                     (CurrentGroup.CurrentElement as ShapeElement).ReadPolygon(data, renderState);

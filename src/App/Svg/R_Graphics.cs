@@ -52,8 +52,8 @@ namespace App.Svg {
 			if (w != String.Empty && h != String.Empty)
 			{
 				// special case: if both width and height are present, ignore the viewBox
-				float wf = R_Values.ToPixels(new Length(w), g.ClipBounds.Width, 16);
-				float hf = R_Values.ToPixels(new Length(h), g.ClipBounds.Height, 16);
+				float wf = SvgHelper.ToPixels(new Length(w), g.ClipBounds.Width, 16);
+				float hf = SvgHelper.ToPixels(new Length(h), g.ClipBounds.Height, 16);
 				this.viewBox = new RectangleF(0, 0, wf, hf);
 			}
 			else
@@ -61,7 +61,7 @@ namespace App.Svg {
 				String vb = e.GetAttribute("viewBox");
 				if (vb != String.Empty)
 				{
-					RectangleF vbo = R_Values.ParseViewBox(vb);
+					RectangleF vbo = SvgHelper.ParseViewBox(vb);
 					this.viewBox = new RectangleF(0, 0, vbo.Width, vbo.Height);
 				}
 				else
@@ -185,7 +185,7 @@ namespace App.Svg {
 			String vb = r.GetAttribute("viewBox");
 			if (vb != String.Empty || (vb = r.GetAttribute("viewbox")) != String.Empty)
 			{
-				this.viewBoxRect = R_Values.ParseViewBox(vb);
+				this.viewBoxRect = SvgHelper.ParseViewBox(vb);
 			}
 
 			this.imageSettings = _is;
@@ -233,14 +233,14 @@ namespace App.Svg {
 			float nW;
 
 			if (baW)
-				nW = R_Values.ToPixels(new Length(sW), bF.Width, 16);
+				nW = SvgHelper.ToPixels(new Length(sW), bF.Width, 16);
 			else
 				nW = bF.Width;
 
 			float nH;
 
 			if (baH)
-				nH = R_Values.ToPixels(new Length(sH), bF.Height, 16);
+				nH = SvgHelper.ToPixels(new Length(sH), bF.Height, 16);
 			else
 				nH = bF.Height;
 
@@ -273,7 +273,10 @@ namespace App.Svg {
 				}
 				else if (o is SvgGroup)
 				{
-					this.DrawGroup((SvgGroup)o, g, bF);
+					if (((SvgGroup)o).Filter != null)
+						this.DrawFilteredGroup((SvgGroup)o, ((SvgGroup)o).Filter, bF, g);
+					else
+						this.DrawGroup((SvgGroup)o, g, bF);
 				}
 			}
 
@@ -383,7 +386,7 @@ namespace App.Svg {
 			}
 		}
 
-		private void DrawFilteredGroup(SvgGroup g, SvgFilter bF, RectangleF sF, Graphics tG)
+		private void DrawFilteredGroup(SvgGroup g, FilterDefinition bF, RectangleF sF, Graphics tG)
 		{
 			Dictionary<String, Bitmap> cP = new Dictionary<String, Bitmap>();
 			Bitmap sG = new Bitmap((int)sF.Width, (int)sF.Height);
@@ -424,33 +427,33 @@ namespace App.Svg {
 
 			// In objectBoundingBox units the filter region is measured against the drawn content,
 			// so no viewBox scaling or centering offset applies.
-			float a = bF.ObjectBoundingBox ? 1 : Math.Min(iW, iH);
+			float a = bF.ObjectBoundingBoxUnits ? 1 : Math.Min(iW, iH);
 			float b = a;
 
 			// These offsets undo the centering of the viewBox within the bounds, in viewBox units;
 			// the sum is multiplied by a below.
-			float vX = bF.ObjectBoundingBox ? 1 :
+			float vX = bF.ObjectBoundingBoxUnits ? 1 :
 				(this.transform.Bounds.X / b + this.transform.Bounds.Width / 2 / b - this.transform.ViewBox.Width / 2);
-			float vY = bF.ObjectBoundingBox ? 1 :
+			float vY = bF.ObjectBoundingBoxUnits ? 1 :
 				(this.transform.Bounds.Y / b + this.transform.Bounds.Height / 2 / b - this.transform.ViewBox.Height / 2);
 
-			if (bF.ObjectBoundingBox)
+			if (bF.ObjectBoundingBoxUnits)
 			{
 				// Only percentage x and y are relative to the content origin; absolute values are
 				// used as given.
-				bT.X = ((bF.X.Value.Unit == Length.LengthUnit.Percent ?
-					iL.X : 0) + R_Values.ToPixels(bF.X, iL.Width, g.FontSize));
-				bT.Y = ((bF.Y.Value.Unit == Length.LengthUnit.Percent ?
-					iL.Y : 0) + R_Values.ToPixels(bF.Y, iL.Height, g.FontSize));
-				bT.Width = R_Values.ToPixels(bF.Width, iL.Width, g.FontSize);
-				bT.Height = R_Values.ToPixels(bF.Height, iL.Height, g.FontSize);
+				bT.X = ((bF.RegionX.Amount.Unit == Length.LengthUnit.Percent ?
+					iL.X : 0) + SvgHelper.ToPixels(bF.RegionX, iL.Width, g.FontSize));
+				bT.Y = ((bF.RegionY.Amount.Unit == Length.LengthUnit.Percent ?
+					iL.Y : 0) + SvgHelper.ToPixels(bF.RegionY, iL.Height, g.FontSize));
+				bT.Width = SvgHelper.ToPixels(bF.RegionWidth, iL.Width, g.FontSize);
+				bT.Height = SvgHelper.ToPixels(bF.RegionHeight, iL.Height, g.FontSize);
 			}
 			else
 			{
-				bT.X = ((R_Values.ToPixels(bF.X, sW, g.FontSize) + vX) * a);
-				bT.Y = ((R_Values.ToPixels(bF.Y, sH, g.FontSize) + vY) * a);
-				bT.Width = R_Values.ToPixels(bF.Width, sW, g.FontSize) * a;
-				bT.Height = R_Values.ToPixels(bF.Height, sH, g.FontSize) * a;
+				bT.X = ((SvgHelper.ToPixels(bF.RegionX, sW, g.FontSize) + vX) * a);
+				bT.Y = ((SvgHelper.ToPixels(bF.RegionY, sH, g.FontSize) + vY) * a);
+				bT.Width = SvgHelper.ToPixels(bF.RegionWidth, sW, g.FontSize) * a;
+				bT.Height = SvgHelper.ToPixels(bF.RegionHeight, sH, g.FontSize) * a;
 			}
 
 			float oP = 1;
@@ -515,8 +518,8 @@ namespace App.Svg {
 				{
 					case "feBlend":
 						{
-							Bitmap i = this.GetInput(((FeBlend)fP).In2, cP, tG);
-							f = ((FeBlend)fP).Apply(h == null ? gI : h, i, bT, g.FontSize);
+							Bitmap i = this.GetInput(((BlendFilter)fP).SecondInput, cP, tG);
+							f = ((BlendFilter)fP).Apply(h == null ? gI : h, i, bT, g.FontSize);
 							break;
 						}
 					case "feGaussianBlur":
@@ -618,7 +621,7 @@ namespace App.Svg {
 							// The alpha images are built once per filter on first use and cached
 							// under their own keys.
 							if (!d.TryGetValue("SourceAlpha", out Bitmap s))
-								d.Add("SourceAlpha", s = R_Values.ToAlphaBitmap(d["SourceGraphic"], Rank.Rank3));
+								d.Add("SourceAlpha", s = SvgHelper.ToAlphaBitmap(d["SourceGraphic"], Rank.Rank3));
 							b = s;
 							break;
 						}
@@ -629,7 +632,7 @@ namespace App.Svg {
 						{
 							Bitmap s = null;
 							if (!d.TryGetValue("BackgroundAlpha", out s))
-								d.Add("BackgroundAlpha", s = R_Values.ToAlphaBitmap(d["BackgroundImage"], Rank.Rank3));
+								d.Add("BackgroundAlpha", s = SvgHelper.ToAlphaBitmap(d["BackgroundImage"], Rank.Rank3));
 							b = s;
 							break;
 						}
@@ -827,7 +830,7 @@ namespace App.Svg {
 	{
 		private XmlNode node = null;
 		private String opacity = null;
-		private SvgFilter filter = null;
+		private FilterDefinition filter = null;
 		private List<SvgPath> paths = new List<SvgPath>();
 		private float fontSize = 16;
 		private List<SvgGroup> children = new List<SvgGroup>();
@@ -899,7 +902,7 @@ namespace App.Svg {
 			}
 		}
 
-		internal SvgGroup(SvgFilter g, SvgGroup nD, float k)
+		internal SvgGroup(FilterDefinition g, SvgGroup nD, float k)
 		{
 			this.filter = g;
 			this.fontSize = k;
@@ -931,7 +934,7 @@ namespace App.Svg {
 			get { return this.paths; }
 		}
 
-		internal SvgFilter Filter
+		internal FilterDefinition Filter
 		{
 			get { return this.filter; }
 		}

@@ -144,4 +144,68 @@ namespace App.Svg
 		private bool isHorizontal;
 		#endregion
 	}
+
+	/// <summary>
+	/// Represents an SVG 1.1 scale() transform with one factor for both axes.
+	/// </summary>
+	/// <seealso href="https://w3c.github.io/svgwg/svg2-draft/coords.html#TransformAttribute">Transformations</seealso>
+	internal class SvgScaleXY : NorvoZo.ITransformAttribute
+	{
+		#region Constructors and Destructors
+		/// <summary>
+		/// Initializes a new instance of the <see cref="SvgScaleXY" /> class.
+		/// </summary>
+		/// <param name="scale">The scale factor of both axes.</param>
+		internal SvgScaleXY(float scale)
+		{
+			this.scale = scale;
+
+			m_mtxMatrix = new Matrix();
+			m_mtxMatrix.Scale(scale, scale);
+		}
+		#endregion
+
+		#region Public Properties
+
+		/// <summary>
+		/// Gets the scale factor.
+		/// </summary>
+		/// <value>
+		/// The scale factor of both axes.
+		/// </value>
+		internal float Scale
+		{
+			get
+			{
+				return scale;
+			}
+		}
+		#endregion
+
+		#region Fields
+
+		/// <summary>
+		/// The scale factor.
+		/// </summary>
+		private float scale;
+		#endregion
+	}
+
+	/// <summary>
+	/// Represents an SVG 1.1 matrix() transform; translate(tx, ty) is matrix(1 0 0 1 tx ty).
+	/// </summary>
+	/// <seealso href="https://w3c.github.io/svgwg/svg2-draft/coords.html#TransformAttribute">Transformations</seealso>
+	internal class MatrixTransform : NorvoZo.ITransformAttribute
+	{
+		#region Constructors and Destructors
+		/// <summary>
+		/// Initializes a new instance of the <see cref="MatrixTransform" /> class.
+		/// </summary>
+		/// <param name="parameter">The six values a, b, c, d, e and f.</param>
+		internal MatrixTransform(float[] parameter)
+		{
+			m_mtxMatrix = new Matrix(parameter[0], parameter[1], parameter[2], parameter[3], parameter[4], parameter[5]);
+		}
+		#endregion
+	}
 }

@@ -361,7 +361,7 @@ namespace App.Svg
 			if (strokeColor != null)
 			{
 				var lengthX = new Length(this.width);
-				var pen = new Pen(brush, StyleParser.ToPixels(lengthX, size.Width, pitch));
+				var pen = new Pen(brush, SvgHelper.ToPixels(lengthX, size.Width, pitch));
 
 				pen.MiterLimit = StyleParser.ParseFloat(this.miterLimit);
 				pen.LineJoin = StyleParser.ParseLineJoin(this.join);
@@ -404,7 +404,7 @@ namespace App.Svg
 					);
 				}
 
-				var pen = new Pen(penColor, StyleParser.ToPixels(lengthX, size.Width, pitch));
+				var pen = new Pen(penColor, SvgHelper.ToPixels(lengthX, size.Width, pitch));
 
 				pen.MiterLimit = StyleParser.ParseFloat(this.miterLimit);
 				pen.LineJoin = StyleParser.ParseLineJoin(this.join);

@@ -104,6 +104,18 @@ namespace NorvoZo.Export
 					(Single)(Right - Left),
 					(Single)(Bottom - Top));
 			}
+
+			/// <summary>
+			/// Orders the edges first, so the rectangle never has a negative width or height.
+			/// </summary>
+			internal RectangleF Normalize()
+			{
+				return RectangleF.FromLTRB(
+					(Single)Math.Min(Left, Right),
+					(Single)Math.Min(Top, Bottom),
+					(Single)Math.Max(Left, Right),
+					(Single)Math.Max(Top, Bottom));
+			}
 		}
 
 		/// <summary>
