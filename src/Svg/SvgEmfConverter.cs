@@ -50,6 +50,9 @@ namespace Svg
             // Records are delivered synchronously to ProcessRecord, so all state is filled in
             // before ToString runs.
             EnumEnhMetaFile(IntPtr.Zero, ahMetafileDescription, new EnumProc(ProcessRecord), IntPtr.Zero, IntPtr.Zero);
+            // The clip path still active at the end is written with the archived ones.
+            if (clipPath.ID != null)
+                drawingCache.Add(clipPath);
 
             return this.ToString();
         }
@@ -154,7 +157,7 @@ namespace Svg
             bool firstPath = false;
 			// Excluding a rectangle only applies while the clip path is visible, or when it holds
 			// no regions yet.
-			if (clipPath.IsVisible || (firstPath = (clipPath.RegionCount == 0)))
+			if ((firstPath = (clipPath.RegionCount == 0)) || clipPath.IsVisible)
 			{
 				if (firstPath)
 				{
