@@ -104,6 +104,25 @@ namespace NorvoZo.Tests
 		}
 
 		[Fact]
+		public void PaintIntoAViewportAwayFromTheOriginKeepsGroupsAtTheFarCorner()
+		{
+			SVG svg = Load("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"400\" height=\"300\">" +
+				"<filter id=\"f\"><feOffset dx=\"0\" dy=\"0\"/></filter>" +
+				"<g fill=\"blue\"><rect x=\"340\" y=\"10\" width=\"50\" height=\"50\"/></g>" +
+				"<g filter=\"url(#f)\" fill=\"lime\"><rect x=\"340\" y=\"240\" width=\"50\" height=\"50\"/></g></svg>");
+
+			using (Bitmap bitmap = new Bitmap(500, 300))
+			{
+				// The viewport GetBounds gives for a 500 x 300 canvas: 50 in from the left.
+				using (Graphics graphics = Graphics.FromImage(bitmap))
+					svg.Paint(graphics, svg.GetBounds(new RectangleF(0, 0, 500, 300)));
+
+				Assert.Equal(Color.Blue.ToArgb(), bitmap.GetPixel(415, 35).ToArgb());
+				Assert.Equal(Color.Lime.ToArgb(), bitmap.GetPixel(415, 265).ToArgb());
+			}
+		}
+
+		[Fact]
 		public void StyleParserReadsColoursLengthsDashesAndAlpha()
 		{
 			Assert.Equal(Color.FromArgb(255, 0x11, 0x22, 0x33).ToArgb(), StyleParser.ParseColor("#123").Value.ToArgb());

@@ -314,7 +314,7 @@ namespace App.Svg {
 				Bitmap iN = this.bitmaps[o.Index];
 				if (iN == null)
 				{
-					iN = new Bitmap((int)bF.Width, (int)bF.Height);
+					iN = new Bitmap((int)bF.Right, (int)bF.Bottom);
 					this.bitmaps[o.Index] = iN;
 				}
 
@@ -329,15 +329,15 @@ namespace App.Svg {
 
 		private void DrawGroup(SvgGroup g, Graphics tG, RectangleF bF)
 		{
-			// The group is composed into an offscreen bitmap at the origin and then drawn with an
-			// alpha-scaling color matrix, so the opacity applies to the group as a whole rather
-			// than to each overlapping path.
-			RectangleF aA = new RectangleF(0, 0, bF.Width, bF.Height);
+			// The group is composed into an offscreen bitmap that reaches from the origin to the
+			// viewport's far corner and then drawn with an alpha-scaling color matrix, so the
+			// opacity applies to the group as a whole rather than to each overlapping path.
+			RectangleF aA = new RectangleF(0, 0, bF.Right, bF.Bottom);
 			bool uU = false;
 
 			if (!uU)
 			{
-				using (Bitmap tD = new Bitmap((int)bF.Width, (int)bF.Height))
+				using (Bitmap tD = new Bitmap((int)bF.Right, (int)bF.Bottom))
 				{
 					float oP;
 					ColorMatrix cM;
@@ -389,7 +389,7 @@ namespace App.Svg {
 		private void DrawFilteredGroup(SvgGroup g, FilterDefinition bF, RectangleF sF, Graphics tG)
 		{
 			Dictionary<String, Bitmap> cP = new Dictionary<String, Bitmap>();
-			Bitmap sG = new Bitmap((int)sF.Width, (int)sF.Height);
+			Bitmap sG = new Bitmap((int)sF.Right, (int)sF.Bottom);
 
 			cP.Add("SourceGraphic", sG);
 
@@ -500,7 +500,7 @@ namespace App.Svg {
 				Bitmap bG = this.bitmaps[((SvgElement)g).Index];
 				if (bG == null)
 				{
-					bG = new Bitmap((int)sF.Width, (int)sF.Height);
+					bG = new Bitmap((int)sF.Right, (int)sF.Bottom);
 					this.bitmaps[((SvgElement)g).Index] = bG;
 				}
 

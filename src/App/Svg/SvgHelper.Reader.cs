@@ -246,6 +246,9 @@ namespace App.Svg
 							path.AddArc(x + width - 2 * rx, y, 2 * rx, 2 * ry, 270, 90);
 							path.AddArc(x + width - 2 * rx, y + height - 2 * ry, 2 * rx, 2 * ry, 0, 90);
 							path.AddArc(x, y + height - 2 * ry, 2 * rx, 2 * ry, 90, 90);
+							// The closing edge is added as a line, since libgdiplus drops the close
+							// flag of a figure with curves when it flattens the path.
+							path.AddLine(x, y + height - ry, x, y + ry);
 							path.CloseFigure();
 						}
 						else
@@ -382,6 +385,8 @@ namespace App.Svg
 							path.StartFigure();
 							break;
 						case 'Z':
+							if (current != start)
+								path.AddLine(current, start);
 							path.CloseFigure();
 							current = start;
 							break;
