@@ -102,13 +102,14 @@ namespace NorvoZo.Tests
 		[Fact]
 		public void ClosedFiguresWithCurvesStrokeTheirClosingEdge()
 		{
-			Bitmap bitmap = Render(
-				"<rect x=\"10\" y=\"10\" width=\"80\" height=\"60\" rx=\"10\" fill=\"red\" stroke=\"blue\" stroke-width=\"4\"/>" +
-				"<path d=\"M10 90 Q50 75 90 90 Z\" fill=\"none\" stroke=\"black\" stroke-width=\"4\"/>");
-
-			AssertColor(bitmap, 9, 40, 0, 0, 255);
-			AssertColor(bitmap, 91, 40, 0, 0, 255);
-			AssertColor(bitmap, 50, 91, 0, 0, 0);
+			using (Bitmap b = Render(
+				"<rect x='10' y='10' width='80' height='60' rx='10' fill='red' stroke='blue' stroke-width='4'/>" +
+				"<path d='M10 90 Q50 75 90 90 Z' fill='none' stroke='black' stroke-width='4'/>"))
+			{
+				AssertColor(b, 9, 40, 0, 0, 255); // the left edge closes the rounded rect
+				AssertColor(b, 91, 40, 0, 0, 255);
+				AssertColor(b, 50, 91, 0, 0, 0); // the closing line of Z
+			}
 		}
 
 		[Fact]
