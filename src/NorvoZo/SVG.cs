@@ -285,16 +285,15 @@ namespace NorvoZo
 		public void Paint(IntPtr hDC, ref int[] viewPort)
 		{
 			// The caller keeps ownership of hDC, and only the Graphics wrapper is disposed here.
-			Graphics g = Graphics.FromHdc(hDC);
-
-			if (g != null)
+			using (Graphics g = Graphics.FromHdc(hDC))
 			{
-				// Pixel units make the viewport coordinates device pixels.
-				g.PageUnit = GraphicsUnit.Pixel;
+				if (g != null)
+				{
+					// Pixel units make the viewport coordinates device pixels.
+					g.PageUnit = GraphicsUnit.Pixel;
 
-				PaintViewPort(g, ref viewPort);
-				
-				g.Dispose();
+					PaintViewPort(g, ref viewPort);
+				}
 			}
 		}
 

@@ -72,6 +72,29 @@ namespace NorvoZo.Tests
         }
 
         [Fact]
+        public void FilteredGroupsKeepTheirExtentOpacityAndBackground()
+        {
+            // A doctype and a filter with a comment and preserved whitespace among its primitives;
+            // a group whose second shape lies left of its first; one at half opacity; one that
+            // blends with a background it never enabled, which is transparent black.
+            Bitmap bitmap = Paint(
+                "<!DOCTYPE svg PUBLIC '-//W3C//DTD SVG 1.1//EN' 'http://www.w3.org/Graphics/SVG/1.1/DTD/svg11.dtd'>" +
+                "<svg xmlns='http://www.w3.org/2000/svg' width='100' height='10' viewBox='0 0 100 10'>" +
+                "<filter id='o' xml:space='preserve'> <!-- unmoved --> <feOffset dx='0'/> </filter>" +
+                "<filter id='b'><feBlend in2='BackgroundImage' mode='multiply'/></filter>" +
+                "<g filter='url(#o)'><rect x='40' y='0' width='10' height='10' fill='blue'/>" +
+                "<rect x='0' y='0' width='10' height='10' fill='red'/></g>" +
+                "<g filter='url(#o)' opacity='0.5'><rect x='60' y='0' width='10' height='10' fill='red'/></g>" +
+                "<g filter='url(#b)'><rect x='80' y='0' width='10' height='10' fill='red'/></g></svg>",
+                100, 10);
+
+            Near(Red, bitmap.GetPixel(5, 5));
+            Near(Blue, bitmap.GetPixel(45, 5));
+            Assert.InRange(bitmap.GetPixel(65, 5).A, 120, 135);
+            Near(Red, bitmap.GetPixel(85, 5));
+        }
+
+        [Fact]
         public void CompositeOperators()
         {
             // Red on the left half, blue on the top half: quadrants both, red only, blue only,

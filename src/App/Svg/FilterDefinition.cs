@@ -1,6 +1,7 @@
 namespace App.Svg
 {
 	#region Used Namespaces
+	using System.Linq;
 	using System.Xml;
 	#endregion
 
@@ -63,8 +64,8 @@ namespace App.Svg
 			XmlAttribute xaFilterRes = node.Attributes["filterRes"];
 			m_strFilterRes = xaFilterRes == null ? "" : xaFilterRes.Value;
 
-            // Each child is cast to XmlElement, so all children are expected to be elements.
-            foreach (XmlElement child in node.ChildNodes)
+            // Only the element children are primitives; comments and whitespace text are passed over.
+            foreach (XmlElement child in node.ChildNodes.OfType<XmlElement>())
             {
                 // Unknown element names are skipped without error. Primitive order follows the
                 // markup, since later primitives may refer to earlier results.

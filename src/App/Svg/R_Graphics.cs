@@ -270,6 +270,7 @@ namespace App.Svg {
 					// surface.
 					this.RenderToBackground(o, bF);
 					this.DrawPath((SvgPath)o, g, bF, false, out _);
+					((SvgPath)o).Index.Dispose();
 				}
 				else if (o is SvgGroup)
 				{
@@ -277,6 +278,9 @@ namespace App.Svg {
 						this.DrawFilteredGroup((SvgGroup)o, ((SvgGroup)o).Filter, bF, g);
 					else
 						this.DrawGroup((SvgGroup)o, g, bF);
+
+					foreach (SvgPath cP in ((SvgGroup)o).Paths)
+						cP.Index.Dispose();
 				}
 			}
 
@@ -322,7 +326,9 @@ namespace App.Svg {
 				{
 					// A second clone is drawn here because DrawPath mutates the path, and the
 					// caller draws the same element again afterwards.
-					this.DrawPath(o.Clone() as SvgPath, nN, bF, false, out _);
+					SvgPath cP = o.Clone() as SvgPath;
+					this.DrawPath(cP, nN, bF, false, out _);
+					cP.Index.Dispose();
 				}
 			}
 		}
@@ -382,6 +388,7 @@ namespace App.Svg {
 						GraphicsUnit.Pixel, tA);
 
 					this.DrawToBackground(((SvgElement)g).Index, tD, aA, tA);
+					tA.Dispose();
 				}
 			}
 		}
@@ -394,7 +401,7 @@ namespace App.Svg {
 			cP.Add("SourceGraphic", sG);
 
 			// The accumulated extent starts at float.MaxValue with zero size so that the first
-			// drawn path's bounds replace it through the Min and Max below.
+			// drawn path's bounds replace it; each later path widens it to their union.
 			RectangleF iL = new RectangleF(float.MaxValue, float.MaxValue, 0, 0);
 			PointF p = PointF.Empty;
 
@@ -404,10 +411,7 @@ namespace App.Svg {
 				{
 					RectangleF dR = this.DrawPath(cH, gr, sF, true, out p);
 
-					iL.X = Math.Min(dR.Left, iL.Left);
-					iL.Y = Math.Min(dR.Top, iL.Top);
-					iL.Width = Math.Max(dR.Right - iL.X, iL.Width);
-					iL.Height = Math.Max(dR.Bottom - iL.Y, iL.Height);
+					iL = iL.X == float.MaxValue ? dR : RectangleF.Union(iL, dR);
 
 				}
 			}
@@ -484,11 +488,17 @@ namespace App.Svg {
 				tA.SetColorMatrix(cM, ColorMatrixFlag.Default,
 					ColorAdjustType.Bitmap);
 
+				using (Bitmap sC = new Bitmap(sG))
 				using (Graphics gr = Graphics.FromImage(sG))
 				{
+					// The source graphic is redrawn from a copy onto a cleared surface, so its alpha
+					// is scaled rather than laid over itself.
 					Rectangle sR = new Rectangle(0, 0, sG.Width, sG.Height);
-					gr.DrawImage(sG, sR, sR.X, sR.Y, sR.Width, sR.Height, GraphicsUnit.Pixel, tA);
+					gr.Clear(Color.Transparent);
+					gr.DrawImage(sC, sR, sR.X, sR.Y, sR.Width, sR.Height, GraphicsUnit.Pixel, tA);
 				}
+
+				tA.Dispose();
 			}
 
 			// The chain starts from a copy of the source graphic; a primitive with no resolvable
@@ -504,9 +514,12 @@ namespace App.Svg {
 					this.bitmaps[((SvgElement)g).Index] = bG;
 				}
 
-				// BackgroundImage exists only when the group has a background slot, so a primitive
-				// asking for it without one throws a KeyNotFoundException in GetInput.
 				cP.Add("BackgroundImage", bG);
+			}
+			else
+			{
+				// A group with no enable-background layer reads transparent black as its background.
+				cP.Add("BackgroundImage", new Bitmap((int)sF.Right, (int)sF.Bottom));
 			}
 
 			foreach (NorvoZo.FilterPrimitive fP in bF.Primitives)
@@ -710,12 +723,14 @@ namespace App.Svg {
 					{
 						// A pattern fills its own path clipped to the shape instead of filling the
 						// shape with a brush.
-						tG.SetClip(new Region(g.Index), CombineMode.Replace);
+						tG.SetClip(g.Index, CombineMode.Replace);
 						tG.FillPath(bS, ((PatternPaint)g.Stroke).PatternPath);
 						tG.ResetClip();
 					}
 					else
 						tG.FillPath(bS, g.Index);
+
+					bS.Dispose();
 				}
 			}
 
@@ -733,17 +748,21 @@ namespace App.Svg {
 
 			tG.ResetClip();
 
-			if (uU)
+			// The pen is released once the bounds no longer need it.
+			using (pN)
 			{
-				// Bounds are measured only on request; when a pen was used they include its width,
-				// so the filter region covers the stroke.
-				if (pN == null)
-					return g.Index.GetBounds();
+				if (uU)
+				{
+					// Bounds are measured only on request; when a pen was used they include its width,
+					// so the filter region covers the stroke.
+					if (pN == null)
+						return g.Index.GetBounds();
+					else
+						return g.Index.GetBounds(new Matrix(), pN);
+				}
 				else
-					return g.Index.GetBounds(new Matrix(), pN);
+					return RectangleF.Empty;
 			}
-			else
-				return RectangleF.Empty;
 		}
 	}
 

@@ -373,6 +373,7 @@ namespace App.Svg
 				if (this.dash != "none")
 				{
 					pen.DashPattern = StyleParser.ParseDashPattern(this.dash);
+					pen.DashOffset = StyleParser.ParseFloat(this.dashOffset);
 				}
 
 				return pen;
@@ -416,6 +417,7 @@ namespace App.Svg
 				if (this.dash != "none")
 				{
 					pen.DashPattern = StyleParser.ParseDashPattern(this.dash);
+					pen.DashOffset = StyleParser.ParseFloat(this.dashOffset);
 				}
 
 				return pen;

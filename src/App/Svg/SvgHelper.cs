@@ -25,10 +25,7 @@ namespace App.Svg
 
 			try
 			{
-				// Comments and processing instructions are left out: the readers of the content
-				// take every child node of a filter as an element.
-				document.Load(XmlReader.Create(reader,
-					new XmlReaderSettings { IgnoreComments = true, IgnoreProcessingInstructions = true }));
+				document.Load(reader);
 			}
 			catch (XmlException)
 			{
