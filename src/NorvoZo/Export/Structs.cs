@@ -223,10 +223,10 @@ namespace NorvoZo.Export
 		}
 
 		/// <summary>
-		/// The declared size of 24 is larger than the four byte fields, so Marshal.SizeOf reports
-		/// 24 and any struct embedding this one is laid out with that padding.
+		/// The four bytes of a color in a record, so the fields after it are read at their own
+		/// offsets.
 		/// </summary>
-		[StructLayout(LayoutKind.Sequential, Pack = 1, Size = 24, CharSet = CharSet.Unicode)]
+		[StructLayout(LayoutKind.Sequential, Pack = 1, Size = 4, CharSet = CharSet.Unicode)]
 		internal struct RgbColor
 		{
 			internal Byte Red;
