@@ -221,7 +221,8 @@ namespace Svg
 			if (objects.ContainsKey(index))
 			{
 				objects.Remove(index);
-				this.selectedBrush = -1;
+				if (this.selectedBrush == (int)index)
+					this.selectedBrush = -1;
 				return true;
 			}
 			return false;
@@ -316,7 +317,7 @@ namespace Svg
 		private void AddAlphaBrush(uint bitmapDataPointer, short colorAlpha)
 		{
 			// Register brush with alpha channel
-			if (selectedBrush >= 0)
+			if (selectedBrush != -1)
 			{
 				if (objects.ContainsKey((uint)selectedBrush))
 				{

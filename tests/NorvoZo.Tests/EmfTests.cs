@@ -23,7 +23,7 @@ namespace NorvoZo.Tests
         internal sealed class EmfBuilder
         {
             const uint Header = 1, ExcludeClipRect = 29, MoveToEx = 27,
-                SelectObject = 37, LineTo = 54, BeginPath = 59, EndPath = 60, CloseFigure = 61,
+                SelectObject = 37, DeleteObject = 40, CreateDibPatternBrushPt = 94, LineTo = 54, BeginPath = 59, EndPath = 60, CloseFigure = 61,
                 BitBlt = 76, ExtSelectClipRgn = 75, CreateBrushIndirect = 39, GdiComment = 70,
                 Polygon16 = 86, Eof = 14, ProductComment = 21592, RgnCopy = 5, PatCopy = 0x00F00021;
 
@@ -71,6 +71,19 @@ namespace NorvoZo.Tests
             });
 
             public EmfBuilder Select(uint index) => Record(SelectObject, () => w.Write(index));
+
+            public EmfBuilder Delete(uint index) => Record(DeleteObject, () => w.Write(index));
+
+            // EMR_CREATEDIBPATTERNBRUSHPT: an 8 x 8 monochrome pattern, each row's set bits in one byte.
+            public EmfBuilder Pattern(uint index, byte row) => Record(CreateDibPatternBrushPt, () =>
+            {
+                w.Write(index); w.Write(0u); // ihBrush, iUsage
+                w.Write(32u); w.Write(48u); w.Write(80u); w.Write(32u); // offBmi, cbBmi, offBits, cbBits
+                w.Write(40); w.Write(8); w.Write(8); w.Write((short)1); w.Write((short)1); // biSize, biWidth, biHeight, biPlanes, biBitCount
+                for (int i = 0; i < 6; i++) w.Write(0); // biCompression .. biClrImportant
+                w.Write(0u); w.Write(0xFFFFFFu); // palette: black, white
+                for (int i = 0; i < 8; i++) w.Write((uint)row);
+            });
 
             // EMR_GDICOMMENT: cbData, then the product's marker and operation, then its arguments.
             EmfBuilder Comment(uint op, Action args = null) => Record(GdiComment, () =>
@@ -248,6 +261,21 @@ namespace NorvoZo.Tests
 
             XElement clipped = ClipGroup(scaled, (string)clip.Attribute("id"));
             Assert.Equal(new RectangleF(0, 0, 200, 200), RectOf(clipped.Element(Svg + "rect")));
+        }
+
+        [Fact]
+        public void PatternBrushesTakeTheSelectedColorWithTheirAlpha()
+        {
+            byte[] emf = new EmfBuilder(0, 0, 200, 200, 5)
+                .Brush(1, BrushColor).Select(1)
+                .Brush(2, Color.Red).Delete(2) // brush 1 stays selected
+                .Pattern(3, 0x0F).Select(3).PatBlt(0, 0, 10, 10)
+                .Select(0x80000004).Pattern(4, 0x0F).Select(4).PatBlt(20, 0, 10, 10) // BLACK_BRUSH
+                .Bytes();
+
+            var rects = Convert(emf, 1440f).Descendants(Svg + "rect").ToList();
+            Assert.Equal(new[] { "rgb(18,52,86)", "rgb(0,0,0)" }, rects.Select(r => (string)r.Attribute("fill")));
+            Assert.All(rects, r => Assert.Equal(0.5, F(r, "fill-opacity"), 2));
         }
     }
 }
