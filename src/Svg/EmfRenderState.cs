@@ -59,9 +59,10 @@ namespace Svg
 		internal EmfRenderState()
 		{
 			// Registering stock objects
-			objects.Add(0x80000001, new BrushEntry(Color.LightGray, BrushEntry.BrushKind.Solid));
+			objects.Add(0x80000000, new BrushEntry(Color.White, BrushEntry.BrushKind.Solid));
+			objects.Add(0x80000001, new BrushEntry(Color.FromArgb(192, 192, 192), BrushEntry.BrushKind.Solid));
 			objects.Add(0x80000002, new BrushEntry(Color.Gray, BrushEntry.BrushKind.Solid));
-			objects.Add(0x80000003, new BrushEntry(Color.DarkGray, BrushEntry.BrushKind.Solid));
+			objects.Add(0x80000003, new BrushEntry(Color.FromArgb(64, 64, 64), BrushEntry.BrushKind.Solid));
 			objects.Add(0x80000004, new BrushEntry(Color.Black, BrushEntry.BrushKind.Solid));
 		}
 

@@ -277,5 +277,18 @@ namespace NorvoZo.Tests
             Assert.Equal(new[] { "rgb(18,52,86)", "rgb(0,0,0)" }, rects.Select(r => (string)r.Attribute("fill")));
             Assert.All(rects, r => Assert.Equal(0.5, F(r, "fill-opacity"), 2));
         }
+
+        [Fact]
+        public void StockBrushesFillBlitsWithTheirColors()
+        {
+            byte[] emf = new EmfBuilder(0, 0, 200, 200, 2)
+                .Brush(1, BrushColor).Select(1)
+                .Select(0x80000000).PatBlt(0, 0, 10, 10) // WHITE_BRUSH
+                .Select(0x80000003).PatBlt(20, 0, 10, 10) // DKGRAY_BRUSH
+                .Bytes();
+
+            var fills = Convert(emf, 1440f).Descendants(Svg + "rect").Select(r => (string)r.Attribute("fill"));
+            Assert.Equal(new[] { "rgb(255,255,255)", "rgb(64,64,64)" }, fills);
+        }
     }
 }
