@@ -71,7 +71,7 @@ namespace Svg
 		/// </summary>
 		/// <param name="color">Default fill color.</param>
 		/// <param name="scaleFactor">Scale factor.</param>
-		internal EmfRenderState(Color color, PointF scaleFactor)
+		internal EmfRenderState(Color color, PointF scaleFactor) : this()
 		{
 			// Register default color
 			fillColor = color;
