@@ -665,7 +665,7 @@ namespace Svg
 
         internal override string ToString(string shapeID)
         {
-            if (shapes.Count == 0) { return ""; }
+            if (shapes.Count == 0 && string.IsNullOrEmpty(markup)) { return ""; }
 
             if (string.IsNullOrEmpty(markup))
             {
