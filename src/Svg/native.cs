@@ -327,7 +327,9 @@ namespace Svg
                     }
                 }
 
-                return region.GetRegionScans(new System.Drawing.Drawing2D.Matrix());
+                using (region)
+                using (var matrix = new System.Drawing.Drawing2D.Matrix())
+                { return region.GetRegionScans(matrix); }
             }
 
             return new System.Drawing.RectangleF[] { };
