@@ -290,5 +290,20 @@ namespace NorvoZo.Tests
             var fills = Convert(emf, 1440f).Descendants(Svg + "rect").Select(r => (string)r.Attribute("fill"));
             Assert.Equal(new[] { "rgb(255,255,255)", "rgb(64,64,64)" }, fills);
         }
+
+        [Fact]
+        public void ClipRegionStillSelectedAtTheEndIsWritten()
+        {
+            byte[] emf = new EmfBuilder(0, 0, 200, 200, 2)
+                .Brush(1, BrushColor).Select(1)
+                .ClipRegion(new Rectangle(0, 0, 80, 40)).PatBlt(0, 0, 10, 10)
+                .ClipRegion(new Rectangle(0, 0, 100, 100)).PatBlt(20, 0, 10, 10)
+                .Bytes();
+
+            XElement scaled = Convert(emf, 1440f).Element(Svg + "g");
+            XElement clip = scaled.Element(Svg + "defs").Elements(Svg + "clipPath").Last();
+            Assert.Equal(new RectangleF(0, 0, 100, 100), RectOf(clip.Element(Svg + "rect")));
+            Assert.Equal(new RectangleF(20, 0, 10, 10), RectOf(ClipGroup(scaled, (string)clip.Attribute("id")).Element(Svg + "rect")));
+        }
     }
 }
