@@ -315,6 +315,12 @@ namespace NorvoZo.Tests
             Near(Color.FromArgb(128, 0, 0, 255), flood.GetPixel(1, 1));
             Near(None, flood.GetPixel(1, 3));
             Near(Color.Black, new FeFlood(El("<feFlood/>")).Apply(input, new RectangleF(0, 0, 4, 4), 16).GetPixel(0, 0));
+
+            // Percentage x and y take their share of the bounds' width and height.
+            Bitmap corner = new FeFlood(El("<feFlood x='50%' y='50%'/>")).Apply(input, new RectangleF(0, 0, 4, 4), 16);
+            Near(None, corner.GetPixel(1, 3));
+            Near(None, corner.GetPixel(3, 1));
+            Near(Color.Black, corner.GetPixel(3, 3));
         }
 
         [Fact]
