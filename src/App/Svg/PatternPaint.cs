@@ -122,7 +122,7 @@ namespace App.Svg
 
 			RectangleF bounds;
 			using (Matrix inverse = matrix.Clone())
-			using (GraphicsPath user = (GraphicsPath)path.Index.Clone())
+			using (GraphicsPath user = (GraphicsPath)path.Path.Clone())
 			{
 				inverse.Invert();
 				user.Transform(inverse);

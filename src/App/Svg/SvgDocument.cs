@@ -27,22 +27,22 @@ namespace App.Svg {
 		private bool hasWidth, hasHeight, clipToBounds = false;
 
 		internal SvgDocument
-			(XmlElement r, ImageSetting _is)
+			(XmlElement root, ImageSetting settings)
 		{
-			this.ReadAttributes(r, _is);
+			this.ReadAttributes(root, settings);
 			this.Arrange(RectangleF.Empty, true);
 		}
 
 		internal SvgDocument
-			(XmlElement r, RectangleF _r, Modes eU, EmfToSvg eV, ImageSetting _is)
+			(XmlElement root, RectangleF bounds, Modes mode, EmfToSvg level, ImageSetting settings)
 		{
-			this.ReadAttributes(r, _is);
-			this.Arrange(_r, eU == Modes.Step4 && eV == EmfToSvg.Level4);
+			this.ReadAttributes(root, settings);
+			this.Arrange(bounds, mode == Modes.Step4 && level == EmfToSvg.Level4);
 		}
 
 		internal SvgDocument
-			(Graphics g, XmlElement e, float f,
-			PointF p, Modes eU, EmfToSvg eV)
+			(Graphics g, XmlElement e, float zoom,
+			PointF center, Modes mode, EmfToSvg level)
 		{
 			this.graphics = g;
 
@@ -70,19 +70,19 @@ namespace App.Svg {
 
 			if (this.viewBox != null)
 			{
-				float sX = g.DpiX / 96f * f;
-				float sY = g.DpiY / 96f * f;
+				float scaleX = g.DpiX / 96f * zoom;
+				float scaleY = g.DpiY / 96f * zoom;
 
-				float wN = this.viewBox.Value.Width * sX;
-				float hN = this.viewBox.Value.Height * sY;
+				float width = this.viewBox.Value.Width * scaleX;
+				float height = this.viewBox.Value.Height * scaleY;
 
-				float xN = p.X - wN / 2f;
-				float yN = p.Y - hN / 2f;
+				float x = center.X - width / 2f;
+				float y = center.Y - height / 2f;
 
-				this.bounds = new RectangleF(xN, yN, wN, hN);
+				this.bounds = new RectangleF(x, y, width, height);
 			}
 
-			this.transform = new ViewBoxTransform(this.viewBox, this.bounds, eU, eV);
+			this.transform = new ViewBoxTransform(this.viewBox, this.bounds, mode, level);
 		}
 
 		internal List<SvgElement> Elements
@@ -175,27 +175,27 @@ namespace App.Svg {
 			set { this.clipToBounds = value; }
 		}
 
-		private void ReadAttributes(XmlElement r, ImageSetting _is)
+		private void ReadAttributes(XmlElement root, ImageSetting settings)
 		{
-			this.widthAttribute = r.GetAttribute("width");
-			this.heightAttribute = r.GetAttribute("height");
+			this.widthAttribute = root.GetAttribute("width");
+			this.heightAttribute = root.GetAttribute("height");
 			this.hasWidth = (this.widthAttribute != String.Empty);
 			this.hasHeight = (this.heightAttribute != String.Empty);
 
-			String vb = r.GetAttribute("viewBox");
-			if (vb != String.Empty || (vb = r.GetAttribute("viewbox")) != String.Empty)
+			String vb = root.GetAttribute("viewBox");
+			if (vb != String.Empty || (vb = root.GetAttribute("viewbox")) != String.Empty)
 			{
 				this.viewBoxRect = SvgHelper.ParseViewBox(vb);
 			}
 
-			this.imageSettings = _is;
+			this.imageSettings = settings;
 		}
 
-		internal void Arrange(RectangleF r, bool v)
+		internal void Arrange(RectangleF bounds, bool fitToCanvas)
 		{
-			this.bounds = r;
+			this.bounds = bounds;
 
-			if (!v && (this.hasWidth || this.hasHeight))
+			if (!fitToCanvas && (this.hasWidth || this.hasHeight))
 			{
 				this.viewBox = this.GetSize(this.widthAttribute, this.heightAttribute, this.bounds);
 				this.bounds = new RectangleF(this.viewBox.Value.X * this.imageSettings.ScaleFactor, this.viewBox.Value.Y * this.imageSettings.ScaleFactor,
@@ -208,49 +208,49 @@ namespace App.Svg {
 				if (this.hasWidth || this.hasHeight)
 				this.viewBox = (this.hasWidth || this.hasHeight) ? this.GetSize(this.widthAttribute, this.heightAttribute, this.bounds) : RectangleF.Empty;
 
-			Modes scX;
-			EmfToSvg scY;
+			Modes mode;
+			EmfToSvg level;
 
-			if (v)
+			if (fitToCanvas)
 			{
-				scX = Modes.Step4;
-				scY = EmfToSvg.Level4;
+				mode = Modes.Step4;
+				level = EmfToSvg.Level4;
 			}
 			else
 			{
-				scX = Modes.Step2;
-				scY = EmfToSvg.Level2;
+				mode = Modes.Step2;
+				level = EmfToSvg.Level2;
 			}
 
-			this.transform = new ViewBoxTransform(this.viewBoxRect == null ? this.viewBox : this.viewBoxRect, this.bounds, scX, scY);
+			this.transform = new ViewBoxTransform(this.viewBoxRect == null ? this.viewBox : this.viewBoxRect, this.bounds, mode, level);
 		}
 
-		private RectangleF GetSize(String sW, String sH, RectangleF bF)
+		private RectangleF GetSize(String width, String height, RectangleF bounds)
 		{
-			bool baW = (sW != String.Empty);
-			bool baH = (sH != String.Empty);
+			bool widthGiven = (width != String.Empty);
+			bool heightGiven = (height != String.Empty);
 
-			float nW;
+			float pixelWidth;
 
-			if (baW)
-				nW = SvgHelper.ToPixels(new Length(sW), bF.Width, 16);
+			if (widthGiven)
+				pixelWidth = SvgHelper.ToPixels(new Length(width), bounds.Width, 16);
 			else
-				nW = bF.Width;
+				pixelWidth = bounds.Width;
 
-			float nH;
+			float pixelHeight;
 
-			if (baH)
-				nH = SvgHelper.ToPixels(new Length(sH), bF.Height, 16);
+			if (heightGiven)
+				pixelHeight = SvgHelper.ToPixels(new Length(height), bounds.Height, 16);
 			else
-				nH = bF.Height;
+				pixelHeight = bounds.Height;
 
-			return new RectangleF(0, 0, nW, nH);
+			return new RectangleF(0, 0, pixelWidth, pixelHeight);
 		}
 
-		internal void Render(Graphics g, RectangleF bF, bool sF)
+		internal void Render(Graphics g, RectangleF bounds, bool sF)
 		{
-			PixelOffsetMode pPO = g.PixelOffsetMode;
-			SmoothingMode bSM = g.SmoothingMode;
+			PixelOffsetMode pixelOffsetMode = g.PixelOffsetMode;
+			SmoothingMode smoothingMode = g.SmoothingMode;
 
 			g.PixelOffsetMode = PixelOffsetMode.Half;
 			g.SmoothingMode = SmoothingMode.HighQuality;
@@ -258,507 +258,500 @@ namespace App.Svg {
 			// Elements are cloned before drawing because DrawPath transforms and flattens each
 			// path in place; drawing the stored paths would compound the transforms on every
 			// Render call.
-			var oS = new SvgElement[this.elements.Count];
-			for (int oD = 0; oD < oS.Length; oD++) oS[oD] = this.elements[oD].Clone();
+			var clones = new SvgElement[this.elements.Count];
+			for (int i = 0; i < clones.Length; i++) clones[i] = this.elements[i].Clone();
 
-			foreach (var o in oS)
+			foreach (var o in clones)
 			{
 				if (o is SvgPath)
 				{
 					// The path is first drawn into its background bitmap slot, if it has one, so
 					// later filters reading BackgroundImage see it, and only then onto the target
 					// surface.
-					this.RenderToBackground(o, bF);
-					this.DrawPath((SvgPath)o, g, bF, false, out _);
-					((SvgPath)o).Index.Dispose();
+					this.RenderToBackground(o, bounds);
+					this.DrawPath((SvgPath)o, g, bounds, false, out _);
+					((SvgPath)o).Path.Dispose();
 				}
 				else if (o is SvgGroup)
 				{
 					if (((SvgGroup)o).Filter != null)
-						this.DrawFilteredGroup((SvgGroup)o, ((SvgGroup)o).Filter, bF, g);
+						this.DrawFilteredGroup((SvgGroup)o, ((SvgGroup)o).Filter, bounds, g);
 					else
-						this.DrawGroup((SvgGroup)o, g, bF);
+						this.DrawGroup((SvgGroup)o, g, bounds);
 
-					foreach (SvgPath cP in ((SvgGroup)o).Paths)
-						cP.Index.Dispose();
+					foreach (SvgPath shape in ((SvgGroup)o).Paths)
+						shape.Path.Dispose();
 				}
 			}
 
-			g.PixelOffsetMode = pPO;
-			g.SmoothingMode = bSM;
+			g.PixelOffsetMode = pixelOffsetMode;
+			g.SmoothingMode = smoothingMode;
 		}
 
-		private Bitmap DrawToBackground(int iD, Bitmap s, RectangleF aA, ImageAttributes tA)
+		private Bitmap DrawToBackground(int slot, Bitmap source, RectangleF area, ImageAttributes attributes)
 		{
-			Bitmap t = null;
+			Bitmap target = null;
 
-			if (iD != -1)
+			if (slot != -1)
 			{
-				t = this.bitmaps[iD];
-				if (t == null)
+				target = this.bitmaps[slot];
+				if (target == null)
 				{
-					t = new Bitmap(s.Width, s.Height);
-					this.bitmaps[iD] = t;
+					target = new Bitmap(source.Width, source.Height);
+					this.bitmaps[slot] = target;
 				}
 
-				using (Graphics gr = Graphics.FromImage(t))
+				using (Graphics gr = Graphics.FromImage(target))
 				{
-					gr.DrawImage(s, Rectangle.Round(aA), aA.X, aA.Y, aA.Width, aA.Height,
-						GraphicsUnit.Pixel, tA);
+					gr.DrawImage(source, Rectangle.Round(area), area.X, area.Y, area.Width, area.Height,
+						GraphicsUnit.Pixel, attributes);
 				}
 			}
 
-			return t;
+			return target;
 		}
 
-		private void RenderToBackground(SvgElement o, RectangleF bF)
+		private void RenderToBackground(SvgElement element, RectangleF bounds)
 		{
-			if (o.Index != -1)
+			if (element.Index != -1)
 			{
-				Bitmap iN = this.bitmaps[o.Index];
-				if (iN == null)
+				Bitmap background = this.bitmaps[element.Index];
+				if (background == null)
 				{
-					iN = new Bitmap((int)bF.Right, (int)bF.Bottom);
-					this.bitmaps[o.Index] = iN;
+					background = new Bitmap((int)bounds.Right, (int)bounds.Bottom);
+					this.bitmaps[element.Index] = background;
 				}
 
-				using (Graphics nN = Graphics.FromImage(iN))
+				using (Graphics graphics = Graphics.FromImage(background))
 				{
 					// A second clone is drawn here because DrawPath mutates the path, and the
 					// caller draws the same element again afterwards.
-					SvgPath cP = o.Clone() as SvgPath;
-					this.DrawPath(cP, nN, bF, false, out _);
-					cP.Index.Dispose();
+					SvgPath clone = element.Clone() as SvgPath;
+					this.DrawPath(clone, graphics, bounds, false, out _);
+					clone.Path.Dispose();
 				}
 			}
 		}
 
-		private void DrawGroup(SvgGroup g, Graphics tG, RectangleF bF)
+		private void DrawGroup(SvgGroup group, Graphics target, RectangleF bounds)
 		{
 			// The group is composed into an offscreen bitmap that reaches from the origin to the
 			// viewport's far corner and then drawn with an alpha-scaling color matrix, so the
 			// opacity applies to the group as a whole rather than to each overlapping path.
-			RectangleF aA = new RectangleF(0, 0, bF.Right, bF.Bottom);
-			bool uU = false;
-
-			if (!uU)
+			RectangleF area = new RectangleF(0, 0, bounds.Right, bounds.Bottom);
+			using (Bitmap layer = new Bitmap((int)bounds.Right, (int)bounds.Bottom))
 			{
-				using (Bitmap tD = new Bitmap((int)bF.Right, (int)bF.Bottom))
+				float opacity;
+				ColorMatrix matrix;
+				ImageAttributes attributes;
+
+				using (Graphics gr = Graphics.FromImage(layer))
 				{
-					float oP;
-					ColorMatrix cM;
-					ImageAttributes tA;
-
-					using (Graphics gr = Graphics.FromImage(tD))
+					foreach (SvgPath shape in group.Paths)
 					{
-						foreach (SvgPath bP in g.Paths)
-						{
-							this.DrawPath(bP, gr, bF, uU, out _);
-						}
+						this.DrawPath(shape, gr, bounds, false, out _);
 					}
-
-					oP = 1;
-
-					// Opacity text that does not parse with the invariant culture falls back to 1,
-					// fully opaque; for example "0.5" gives half alpha, while a comma decimal like
-					// "0,5" does not parse.
-					if (!String.IsNullOrEmpty(g.Index))
-					{
-						if (!(float.TryParse(g.Index,
-							NumberStyles.Float,
-							CultureInfo.InvariantCulture,
-							out oP)))
-							oP = 1;
-					}
-
-					cM = new ColorMatrix(new float[][]
-						{
-							new float[]{1, 0, 0, 0, 0},
-							new float[]{0, 1, 0, 0, 0},
-							new float[]{0, 0, 1, 0, 0},
-							new float[]{0, 0, 0, oP, 0},
-							new float[]{0, 0, 0, 0, 1}
-						});
-
-					tA = new ImageAttributes();
-					tA.SetColorMatrix(cM, ColorMatrixFlag.Default,
-						ColorAdjustType.Bitmap);
-
-					tG.DrawImage(tD, Rectangle.Round(aA), aA.X, aA.Y, aA.Width, aA.Height,
-						GraphicsUnit.Pixel, tA);
-
-					this.DrawToBackground(((SvgElement)g).Index, tD, aA, tA);
-					tA.Dispose();
 				}
-			}
-		}
 
-		private void DrawFilteredGroup(SvgGroup g, FilterDefinition bF, RectangleF sF, Graphics tG)
-		{
-			Dictionary<String, Bitmap> cP = new Dictionary<String, Bitmap>();
-			Bitmap sG = new Bitmap((int)sF.Right, (int)sF.Bottom);
+				opacity = 1;
 
-			cP.Add("SourceGraphic", sG);
-
-			// The accumulated extent starts at float.MaxValue with zero size so that the first
-			// drawn path's bounds replace it; each later path widens it to their union.
-			RectangleF iL = new RectangleF(float.MaxValue, float.MaxValue, 0, 0);
-			PointF p = PointF.Empty;
-
-			using (Graphics gr = Graphics.FromImage(sG))
-			{
-				foreach (SvgPath cH in g.Paths)
+				// Opacity text that does not parse with the invariant culture falls back to 1,
+				// fully opaque; for example "0.5" gives half alpha, while a comma decimal like
+				// "0,5" does not parse.
+				if (!String.IsNullOrEmpty(group.Opacity))
 				{
-					RectangleF dR = this.DrawPath(cH, gr, sF, true, out p);
-
-					iL = iL.X == float.MaxValue ? dR : RectangleF.Union(iL, dR);
-
+					if (!(float.TryParse(group.Opacity,
+						NumberStyles.Float,
+						CultureInfo.InvariantCulture,
+						out opacity)))
+						opacity = 1;
 				}
-			}
 
-			RectangleF bT = RectangleF.Empty;
-
-			float sW = sF.Width;
-			float sH = sF.Height;
-
-			float iW = sW / this.transform.ViewBox.Width;
-			float iH = sH / this.transform.ViewBox.Height;
-
-			// The larger of the two axis scales is passed to the blur so that its radius follows
-			// the stronger stretch; with a 200x100 viewBox drawn into 400x300 this is max(2, 3) =
-			// 3.
-			float iX = Math.Max(iW, iH);
-
-			// In objectBoundingBox units the filter region is measured against the drawn content,
-			// so no viewBox scaling or centering offset applies.
-			float a = bF.ObjectBoundingBoxUnits ? 1 : Math.Min(iW, iH);
-			float b = a;
-
-			// These offsets undo the centering of the viewBox within the bounds, in viewBox units;
-			// the sum is multiplied by a below.
-			float vX = bF.ObjectBoundingBoxUnits ? 1 :
-				(this.transform.Bounds.X / b + this.transform.Bounds.Width / 2 / b - this.transform.ViewBox.Width / 2);
-			float vY = bF.ObjectBoundingBoxUnits ? 1 :
-				(this.transform.Bounds.Y / b + this.transform.Bounds.Height / 2 / b - this.transform.ViewBox.Height / 2);
-
-			if (bF.ObjectBoundingBoxUnits)
-			{
-				// Only percentage x and y are relative to the content origin; absolute values are
-				// used as given.
-				bT.X = ((bF.RegionX.Amount.Unit == Length.LengthUnit.Percent ?
-					iL.X : 0) + SvgHelper.ToPixels(bF.RegionX, iL.Width, g.FontSize));
-				bT.Y = ((bF.RegionY.Amount.Unit == Length.LengthUnit.Percent ?
-					iL.Y : 0) + SvgHelper.ToPixels(bF.RegionY, iL.Height, g.FontSize));
-				bT.Width = SvgHelper.ToPixels(bF.RegionWidth, iL.Width, g.FontSize);
-				bT.Height = SvgHelper.ToPixels(bF.RegionHeight, iL.Height, g.FontSize);
-			}
-			else
-			{
-				bT.X = ((SvgHelper.ToPixels(bF.RegionX, sW, g.FontSize) + vX) * a);
-				bT.Y = ((SvgHelper.ToPixels(bF.RegionY, sH, g.FontSize) + vY) * a);
-				bT.Width = SvgHelper.ToPixels(bF.RegionWidth, sW, g.FontSize) * a;
-				bT.Height = SvgHelper.ToPixels(bF.RegionHeight, sH, g.FontSize) * a;
-			}
-
-			float oP = 1;
-
-			if (!String.IsNullOrEmpty(g.Index))
-			{
-				if (!(float.TryParse(g.Index,
-					NumberStyles.Float,
-					CultureInfo.InvariantCulture,
-					out oP)))
-					oP = 1;
-			}
-
-			// The alpha matrix is applied only when opacity is below 1, since full opacity would
-			// leave the image unchanged.
-			if (oP < 1)
-			{
-				ColorMatrix cM = new ColorMatrix(new float[][]
+				matrix = new ColorMatrix(new float[][]
 					{
 						new float[]{1, 0, 0, 0, 0},
 						new float[]{0, 1, 0, 0, 0},
 						new float[]{0, 0, 1, 0, 0},
-						new float[]{0, 0, 0, oP, 0},
+						new float[]{0, 0, 0, opacity, 0},
 						new float[]{0, 0, 0, 0, 1}
 					});
 
-				ImageAttributes tA = new ImageAttributes();
-				tA.SetColorMatrix(cM, ColorMatrixFlag.Default,
+				attributes = new ImageAttributes();
+				attributes.SetColorMatrix(matrix, ColorMatrixFlag.Default,
 					ColorAdjustType.Bitmap);
 
-				using (Bitmap sC = new Bitmap(sG))
-				using (Graphics gr = Graphics.FromImage(sG))
+				target.DrawImage(layer, Rectangle.Round(area), area.X, area.Y, area.Width, area.Height,
+					GraphicsUnit.Pixel, attributes);
+
+				this.DrawToBackground(group.Index, layer, area, attributes);
+				attributes.Dispose();
+			}
+		}
+
+		private void DrawFilteredGroup(SvgGroup group, FilterDefinition filter, RectangleF bounds, Graphics target)
+		{
+			Dictionary<String, Bitmap> results = new Dictionary<String, Bitmap>();
+			Bitmap sourceGraphic = new Bitmap((int)bounds.Right, (int)bounds.Bottom);
+
+			results.Add("SourceGraphic", sourceGraphic);
+
+			// The accumulated extent starts at float.MaxValue with zero size so that the first
+			// drawn path's bounds replace it; each later path widens it to their union.
+			RectangleF extent = new RectangleF(float.MaxValue, float.MaxValue, 0, 0);
+			PointF offset = PointF.Empty;
+
+			using (Graphics gr = Graphics.FromImage(sourceGraphic))
+			{
+				foreach (SvgPath shape in group.Paths)
+				{
+					RectangleF drawn = this.DrawPath(shape, gr, bounds, true, out offset);
+
+					extent = extent.X == float.MaxValue ? drawn : RectangleF.Union(extent, drawn);
+
+				}
+			}
+
+			RectangleF region = RectangleF.Empty;
+
+			float width = bounds.Width;
+			float height = bounds.Height;
+
+			float scaleX = width / this.transform.ViewBox.Width;
+			float scaleY = height / this.transform.ViewBox.Height;
+
+			// The larger of the two axis scales is passed to the blur so that its radius follows
+			// the stronger stretch; with a 200x100 viewBox drawn into 400x300 this is max(2, 3) =
+			// 3.
+			float blurScale = Math.Max(scaleX, scaleY);
+
+			// In objectBoundingBox units the filter region is measured against the drawn content,
+			// so no viewBox scaling or centering offset applies.
+			float scale = filter.ObjectBoundingBoxUnits ? 1 : Math.Min(scaleX, scaleY);
+
+			// These offsets undo the centering of the viewBox within the bounds, in viewBox units;
+			// the sum is multiplied by scale below.
+			float offsetX = filter.ObjectBoundingBoxUnits ? 1 :
+				(this.transform.Bounds.X / scale + this.transform.Bounds.Width / 2 / scale - this.transform.ViewBox.Width / 2);
+			float offsetY = filter.ObjectBoundingBoxUnits ? 1 :
+				(this.transform.Bounds.Y / scale + this.transform.Bounds.Height / 2 / scale - this.transform.ViewBox.Height / 2);
+
+			if (filter.ObjectBoundingBoxUnits)
+			{
+				// Only percentage x and y are relative to the content origin; absolute values are
+				// used as given.
+				region.X = ((filter.RegionX.Amount.Unit == Length.LengthUnit.Percent ?
+					extent.X : 0) + SvgHelper.ToPixels(filter.RegionX, extent.Width, group.FontSize));
+				region.Y = ((filter.RegionY.Amount.Unit == Length.LengthUnit.Percent ?
+					extent.Y : 0) + SvgHelper.ToPixels(filter.RegionY, extent.Height, group.FontSize));
+				region.Width = SvgHelper.ToPixels(filter.RegionWidth, extent.Width, group.FontSize);
+				region.Height = SvgHelper.ToPixels(filter.RegionHeight, extent.Height, group.FontSize);
+			}
+			else
+			{
+				region.X = ((SvgHelper.ToPixels(filter.RegionX, width, group.FontSize) + offsetX) * scale);
+				region.Y = ((SvgHelper.ToPixels(filter.RegionY, height, group.FontSize) + offsetY) * scale);
+				region.Width = SvgHelper.ToPixels(filter.RegionWidth, width, group.FontSize) * scale;
+				region.Height = SvgHelper.ToPixels(filter.RegionHeight, height, group.FontSize) * scale;
+			}
+
+			float opacity = 1;
+
+			if (!String.IsNullOrEmpty(group.Opacity))
+			{
+				if (!(float.TryParse(group.Opacity,
+					NumberStyles.Float,
+					CultureInfo.InvariantCulture,
+					out opacity)))
+					opacity = 1;
+			}
+
+			// The alpha matrix is applied only when opacity is below 1, since full opacity would
+			// leave the image unchanged.
+			if (opacity < 1)
+			{
+				ColorMatrix matrix = new ColorMatrix(new float[][]
+					{
+						new float[]{1, 0, 0, 0, 0},
+						new float[]{0, 1, 0, 0, 0},
+						new float[]{0, 0, 1, 0, 0},
+						new float[]{0, 0, 0, opacity, 0},
+						new float[]{0, 0, 0, 0, 1}
+					});
+
+				ImageAttributes attributes = new ImageAttributes();
+				attributes.SetColorMatrix(matrix, ColorMatrixFlag.Default,
+					ColorAdjustType.Bitmap);
+
+				using (Bitmap copy = new Bitmap(sourceGraphic))
+				using (Graphics gr = Graphics.FromImage(sourceGraphic))
 				{
 					// The source graphic is redrawn from a copy onto a cleared surface, so its alpha
 					// is scaled rather than laid over itself.
-					Rectangle sR = new Rectangle(0, 0, sG.Width, sG.Height);
+					Rectangle rect = new Rectangle(0, 0, sourceGraphic.Width, sourceGraphic.Height);
 					gr.Clear(Color.Transparent);
-					gr.DrawImage(sC, sR, sR.X, sR.Y, sR.Width, sR.Height, GraphicsUnit.Pixel, tA);
+					gr.DrawImage(copy, rect, rect.X, rect.Y, rect.Width, rect.Height, GraphicsUnit.Pixel, attributes);
 				}
 
-				tA.Dispose();
+				attributes.Dispose();
 			}
 
 			// The chain starts from a copy of the source graphic; a primitive with no resolvable
 			// input uses the previous result.
-			Bitmap gI = new Bitmap(sG);
+			Bitmap result = new Bitmap(sourceGraphic);
 
-			if (((SvgElement)g).Index != -1)
+			if (group.Index != -1)
 			{
-				Bitmap bG = this.bitmaps[((SvgElement)g).Index];
-				if (bG == null)
+				Bitmap background = this.bitmaps[group.Index];
+				if (background == null)
 				{
-					bG = new Bitmap((int)sF.Right, (int)sF.Bottom);
-					this.bitmaps[((SvgElement)g).Index] = bG;
+					background = new Bitmap((int)bounds.Right, (int)bounds.Bottom);
+					this.bitmaps[group.Index] = background;
 				}
 
-				cP.Add("BackgroundImage", bG);
+				results.Add("BackgroundImage", background);
 			}
 			else
 			{
 				// A group with no enable-background layer reads transparent black as its background.
-				cP.Add("BackgroundImage", new Bitmap((int)sF.Right, (int)sF.Bottom));
+				results.Add("BackgroundImage", new Bitmap((int)bounds.Right, (int)bounds.Bottom));
 			}
 
-			foreach (NorvoZo.FilterPrimitive fP in bF.Primitives)
+			foreach (NorvoZo.FilterPrimitive primitive in filter.Primitives)
 			{
-				Bitmap h = this.GetInput(fP.In, cP, tG),
-					f = null;
+				Bitmap input = this.GetInput(primitive.In, results, target),
+					output = null;
 
-				switch (fP.Name)
+				switch (primitive.Name)
 				{
 					case "feBlend":
 						{
-							Bitmap i = this.GetInput(((BlendFilter)fP).SecondInput, cP, tG);
-							f = ((BlendFilter)fP).Apply(h == null ? gI : h, i, bT, g.FontSize);
+							Bitmap input2 = this.GetInput(((BlendFilter)primitive).SecondInput, results, target);
+							output = ((BlendFilter)primitive).Apply(input == null ? result : input, input2, region, group.FontSize);
 							break;
 						}
 					case "feGaussianBlur":
 						{
-							f = ((FeGaussianBlur)fP).Apply(h == null ? gI : h, iX, bT,
-								fP.In == "SourceAlpha" || fP.In == "BackgroundAlpha");
+							output = ((FeGaussianBlur)primitive).Apply(input == null ? result : input, blurScale, region,
+								primitive.In == "SourceAlpha" || primitive.In == "BackgroundAlpha");
 							break;
 						}
 					case "feOffset":
 						{
-							f = ((FeOffset)fP).Apply(h == null ? gI : h);
+							output = ((FeOffset)primitive).Apply(input == null ? result : input);
 							break;
 						}
 					case "feSpecularLighting":
 					case "feDiffuseLighting":
 						{
-							f = ((FeLighting)fP).Apply(h == null ? gI : h, bT, p, g.FontSize);
+							output = ((FeLighting)primitive).Apply(input == null ? result : input, region, offset, group.FontSize);
 							break;
 						}
 					case "feComposite":
 						{
-							Bitmap i = this.GetInput(((FeComposite)fP).In2, cP, tG);
-							f = ((FeComposite)fP).Apply(h == null ? gI : h, i, bT, g.FontSize);
+							Bitmap input2 = this.GetInput(((FeComposite)primitive).In2, results, target);
+							output = ((FeComposite)primitive).Apply(input == null ? result : input, input2, region, group.FontSize);
 							break;
 						}
 					case "feMerge":
 						{
-							f = ((FeMerge)fP).Apply(cP, bT, g.FontSize);
+							output = ((FeMerge)primitive).Apply(results, region, group.FontSize);
 							break;
 						}
 					case "feFlood":
 						{
-							f = ((FeFlood)fP).Apply(h == null ? gI : h, bT, g.FontSize);
+							output = ((FeFlood)primitive).Apply(input == null ? result : input, region, group.FontSize);
 							break;
 						}
 					case "feTurbulence":
 						{
-							f = ((FeTurbulence)fP).Apply(h == null ? gI : h, bT, g.FontSize);
+							output = ((FeTurbulence)primitive).Apply(input == null ? result : input, region, group.FontSize);
 							break;
 						}
 					case "feColorMatrix":
 						{
-							f = ((FeColorMatrix)fP).Apply(h == null ? gI : h, bT, g.FontSize);
+							output = ((FeColorMatrix)primitive).Apply(input == null ? result : input, region, group.FontSize);
 							break;
 						}
 					case "feConvolveMatrix":
 						{
-							f = ((FeConvolveMatrix)fP).Apply(h == null ? gI : h, bT, g.FontSize);
+							output = ((FeConvolveMatrix)primitive).Apply(input == null ? result : input, region, group.FontSize);
 							break;
 						}
 				}
 
-				// A primitive name not handled above leaves f null, so the next primitive and the
+				// A primitive name not handled above leaves output null, so the next primitive and the
 				// final draw receive no image.
-				gI = f;
+				result = output;
 
-				this.SetResult(fP.Result, cP, gI);
+				this.SetResult(primitive.Result, results, result);
 			}
 
-			if (((SvgElement)g).Index != -1)
+			if (group.Index != -1)
 			{
 				// A primitive may store its result under the name BackgroundImage, so the slot is
 				// written back from the dictionary to keep what it now holds.
-				this.bitmaps[((SvgElement)g).Index] = cP["BackgroundImage"];
+				this.bitmaps[group.Index] = results["BackgroundImage"];
 			}
 
-			tG.DrawImage(gI, Rectangle.Round(bT), bT.X, bT.Y, bT.Width, bT.Height, GraphicsUnit.Pixel);
+			target.DrawImage(result, Rectangle.Round(region), region.X, region.Y, region.Width, region.Height, GraphicsUnit.Pixel);
 
-			gI.Dispose();
-			sG.Dispose();
+			result.Dispose();
+			sourceGraphic.Dispose();
 		}
 
-		private void SetResult(String k, Dictionary<String, Bitmap> d, Bitmap b)
+		private void SetResult(String name, Dictionary<String, Bitmap> results, Bitmap bitmap)
 		{
-			if (!String.IsNullOrEmpty(k))
+			if (!String.IsNullOrEmpty(name))
 			{
 				// A later primitive with the same result name replaces the earlier one, so
 				// references resolve to the most recent result.
-				if (d.ContainsKey(k))
-					d[k] = b;
+				if (results.ContainsKey(name))
+					results[name] = bitmap;
 				else
-					d.Add(k, b);
+					results.Add(name, bitmap);
 			}
 		}
 
-		private Bitmap GetInput(String k, Dictionary<String, Bitmap> d, Graphics g)
+		private Bitmap GetInput(String name, Dictionary<String, Bitmap> results, Graphics g)
 		{
-			Bitmap b = null;
+			Bitmap bitmap = null;
 
-			if (!String.IsNullOrEmpty(k))
+			if (!String.IsNullOrEmpty(name))
 			{
-				switch (k)
+				switch (name)
 				{
 					case "SourceGraphic":
-						b = d["SourceGraphic"];
+						bitmap = results["SourceGraphic"];
 						break;
 					case "SourceAlpha":
 						{
 							// The alpha images are built once per filter on first use and cached
 							// under their own keys.
-							if (!d.TryGetValue("SourceAlpha", out Bitmap s))
-								d.Add("SourceAlpha", s = SvgHelper.ToAlphaBitmap(d["SourceGraphic"], Rank.Rank3));
-							b = s;
+							if (!results.TryGetValue("SourceAlpha", out Bitmap alpha))
+								results.Add("SourceAlpha", alpha = SvgHelper.ToAlphaBitmap(results["SourceGraphic"], Rank.Rank3));
+							bitmap = alpha;
 							break;
 						}
 					case "BackgroundImage":
-						b = d["BackgroundImage"];
+						bitmap = results["BackgroundImage"];
 						break;
 					case "BackgroundAlpha":
 						{
-							Bitmap s = null;
-							if (!d.TryGetValue("BackgroundAlpha", out s))
-								d.Add("BackgroundAlpha", s = SvgHelper.ToAlphaBitmap(d["BackgroundImage"], Rank.Rank3));
-							b = s;
+							Bitmap alpha = null;
+							if (!results.TryGetValue("BackgroundAlpha", out alpha))
+								results.Add("BackgroundAlpha", alpha = SvgHelper.ToAlphaBitmap(results["BackgroundImage"], Rank.Rank3));
+							bitmap = alpha;
 							break;
 						}
 					// Fill and stroke paint inputs both resolve to the source graphic.
 					case "FillPaint":
-						b = d["SourceGraphic"];
+						bitmap = results["SourceGraphic"];
 						break;
 					case "StrokePaint":
-						b = d["SourceGraphic"];
+						bitmap = results["SourceGraphic"];
 						break;
 					default:
 						// An unknown name yields null, which makes the caller fall back to the
 						// previous result.
-						d.TryGetValue(k, out b);
+						results.TryGetValue(name, out bitmap);
 						break;
 				}
 			}
 
-			return b;
+			return bitmap;
 		}
 
-		private RectangleF DrawPath(SvgPath g, Graphics tG, RectangleF iL, bool uU, out PointF p)
+		private RectangleF DrawPath(SvgPath shape, Graphics target, RectangleF bounds, bool measure, out PointF offset)
 		{
-			GraphicsPath vP = null;
+			GraphicsPath clip = null;
 
-			float sC = 1;
-			if (g.Transforms != null)
+			float penScale = 1;
+			if (shape.Transforms != null)
 			{
-				// The first point is recorded before the transforms so that p can report how far
+				// The first point is recorded before the transforms so that offset can report how far
 				// the transforms moved it, for use by lighting filters.
-				PointF dZ = g.Index.PointCount > 0 ? g.Index.PathPoints[0] : PointF.Empty;
-				foreach (ITransformAttribute iT in g.Transforms)
+				PointF first = shape.Path.PointCount > 0 ? shape.Path.PathPoints[0] : PointF.Empty;
+				foreach (ITransformAttribute transform in shape.Transforms)
 				{
-					bool xX = false;
+					bool uniform = false;
 
-					if (iT is ScaleTransform || (xX = (iT is SvgScaleXY)))
+					if (transform is ScaleTransform || (uniform = (transform is SvgScaleXY)))
 					{
-						sC *= (xX ? ((SvgScaleXY)iT).Scale : ((ScaleTransform)iT).ScaleX);
+						penScale *= (uniform ? ((SvgScaleXY)transform).Scale : ((ScaleTransform)transform).ScaleX);
 					}
-					else if (iT is ViewBoxTransform)
+					else if (transform is ViewBoxTransform)
 					{
 						// The view-box scale is taken before the transformation is applied, so it
 						// reflects the path as it was before this step.
-						sC *= ((ViewBoxTransform)iT).GetScale(tG, g.Index, ref vP, true);
+						penScale *= ((ViewBoxTransform)transform).GetScale(target, shape.Path, ref clip, true);
 					}
 
-					iT.ApplyTransformation(g.Index, ref vP);
+					transform.ApplyTransformation(shape.Path, ref clip);
 				}
-				p = g.Index.PointCount > 0 ? new PointF(g.Index.PathPoints[0].X - dZ.X,
-					g.Index.PathPoints[0].Y - dZ.Y) : PointF.Empty;
+				offset = shape.Path.PointCount > 0 ? new PointF(shape.Path.PathPoints[0].X - first.X,
+					shape.Path.PathPoints[0].Y - first.Y) : PointF.Empty;
 			}
 			else
-				p = PointF.Empty;
+				offset = PointF.Empty;
 
 			// The document transform's scale also multiplies the pen width, so strokes scale with
 			// the drawing.
-			this.scale = this.transform.GetScale(tG, g.Index, ref vP, false);
-			sC *= this.scale;
+			this.scale = this.transform.GetScale(target, shape.Path, ref clip, false);
+			penScale *= this.scale;
 
-			this.transform.Transform(g.Index, ref vP);
+			this.transform.Transform(shape.Path, ref clip);
 
 			// Clipping to the transformed outline keeps the paint inside the shape.
-			tG.SetClip(vP);
+			target.SetClip(clip);
 
-			if (g.Stroke != null)
+			if (shape.Fill != null)
 			{
-				g.Index.Flatten();
+				shape.Path.Flatten();
 
-				// The Stroke member is painted as a fill brush and the Fill member below as a pen;
-				// the casts rely on these being a FillPaint and a StrokePaint respectively.
-				Brush bS = ((FillPaint)g.Stroke).CreateBrush(this, g);
-				if (bS != null)
+				// The casts rely on Fill being a FillPaint and Stroke a StrokePaint.
+				Brush brush = ((FillPaint)shape.Fill).CreateBrush(this, shape);
+				if (brush != null)
 				{
-					if (g.Stroke is PatternPaint)
+					if (shape.Fill is PatternPaint)
 					{
 						// A pattern fills its own path clipped to the shape instead of filling the
 						// shape with a brush.
-						tG.SetClip(g.Index, CombineMode.Replace);
-						tG.FillPath(bS, ((PatternPaint)g.Stroke).PatternPath);
-						tG.ResetClip();
+						target.SetClip(shape.Path, CombineMode.Replace);
+						target.FillPath(brush, ((PatternPaint)shape.Fill).PatternPath);
+						target.ResetClip();
 					}
 					else
-						tG.FillPath(bS, g.Index);
+						target.FillPath(brush, shape.Path);
 
-					bS.Dispose();
+					brush.Dispose();
 				}
 			}
 
-			Pen pN = null;
+			Pen pen = null;
 
-			if (g.Fill != null)
+			if (shape.Stroke != null)
 			{
-				pN = ((StrokePaint)g.Fill).CreatePen(this, g, sC);
+				pen = ((StrokePaint)shape.Stroke).CreatePen(this, shape, penScale);
 
-				if (pN != null)
+				if (pen != null)
 				{
-					tG.DrawPath(pN, g.Index);
+					target.DrawPath(pen, shape.Path);
 				}
 			}
 
-			tG.ResetClip();
+			target.ResetClip();
 
 			// The pen is released once the bounds no longer need it.
-			using (pN)
+			using (pen)
 			{
-				if (uU)
+				if (measure)
 				{
 					// Bounds are measured only on request; when a pen was used they include its width,
 					// so the filter region covers the stroke.
-					if (pN == null)
-						return g.Index.GetBounds();
+					if (pen == null)
+						return shape.Path.GetBounds();
 					else
-						return g.Index.GetBounds(new Matrix(), pN);
+						return shape.Path.GetBounds(new Matrix(), pen);
 				}
 				else
 					return RectangleF.Empty;
@@ -790,7 +783,7 @@ namespace App.Svg {
 		private SizeF size = SizeF.Empty;
 		private float opacity = 0;
 
-		internal SvgPath(GraphicsPath path, ITransformAttribute[] transforms, IIdentifiable fill, IIdentifiable stroke, SizeF size, float opacity)
+		internal SvgPath(GraphicsPath path, ITransformAttribute[] transforms, IIdentifiable stroke, IIdentifiable fill, SizeF size, float opacity)
 		{
 			this.path = path;
 			this.transforms = transforms;
@@ -801,10 +794,9 @@ namespace App.Svg {
 		}
 
 		/// <summary>
-		/// On a path, Index is the GraphicsPath itself, which hides the base slot number; DrawPath
-		/// transforms and flattens this path in place.
+		/// The shape's GraphicsPath; DrawPath transforms and flattens it in place.
 		/// </summary>
-		internal GraphicsPath Index
+		internal GraphicsPath Path
 		{
 			get { return this.path; }
 		}
@@ -838,8 +830,8 @@ namespace App.Svg {
 		{
 			// The geometry is deep-copied so that in-place transforms do not affect the stored
 			// path, while transforms and paints stay shared.
-			SvgElement p = new SvgPath(this.path.Clone() as GraphicsPath, this.transforms, this.fill,
-				this.stroke, this.size, this.opacity);
+			SvgElement p = new SvgPath(this.path.Clone() as GraphicsPath, this.transforms, this.stroke,
+				this.fill, this.size, this.opacity);
 			p.Index = base.Index;
 			return p;
 		}
@@ -859,89 +851,88 @@ namespace App.Svg {
 
 		}
 
-		internal SvgGroup(SvgGroup g)
+		internal SvgGroup(SvgGroup group)
 		{
 			this.paths = new List<SvgPath>();
 
-			if (g != null)
+			if (group != null)
 			{
-				foreach (SvgPath p in g.Paths)
+				foreach (SvgPath p in group.Paths)
 				{
-					this.paths.Add(((SvgElement)p).Clone() as SvgPath);
+					this.paths.Add(p.Clone() as SvgPath);
 				}
 
-				this.opacity = g.Index;
-				this.filter = g.Filter;
-				this.fontSize = g.FontSize;
+				this.opacity = group.Opacity;
+				this.filter = group.Filter;
+				this.fontSize = group.FontSize;
 				// A group clone keeps its background slot, filter and opacity but starts with no
 				// children.
-				this.index = ((SvgElement)g).Index;
+				this.index = group.Index;
 			}
 
 			this.children = new List<SvgGroup>();
 		}
 
-		internal SvgGroup(XmlNode e, SvgGroup nD, float k, SvgDocument rD)
+		internal SvgGroup(XmlNode node, SvgGroup parent, float fontSize, SvgDocument document)
 		{
-			this.node = e;
-			this.fontSize = k;
+			this.node = node;
+			this.fontSize = fontSize;
 
-			XmlAttribute aT = this.node.Attributes["opacity"];
-			if (aT != null)
-				this.opacity = aT.Value;
+			XmlAttribute attribute = this.node.Attributes["opacity"];
+			if (attribute != null)
+				this.opacity = attribute.Value;
 			else
 			{
-				if (nD != null && !String.IsNullOrEmpty(nD.Index))
-					this.opacity = nD.Index;
+				if (parent != null && !String.IsNullOrEmpty(parent.Opacity))
+					this.opacity = parent.Opacity;
 			}
 
-			if (nD != null)
+			if (parent != null)
 			{
-				this.filter = nD.Filter;
-				nD.children.Add(this);
+				this.filter = parent.Filter;
+				parent.children.Add(this);
 				// A nested group inherits its parent's background slot, so its drawing also lands
 				// in the parent's background bitmap unless its own enable-background claims a new
 				// slot below.
-				this.index = ((SvgElement)nD).Index;
+				this.index = parent.Index;
 			}
 
 			// filter background enable
-			aT = e.Attributes["enable-background"];
-			if (aT != null)
+			attribute = node.Attributes["enable-background"];
+			if (attribute != null)
 			{
-				String gF = aT.Value;
-				if (!String.IsNullOrEmpty(gF) && gF.StartsWith("new"))
+				String value = attribute.Value;
+				if (!String.IsNullOrEmpty(value) && value.StartsWith("new"))
 				{
 					// Each group that opens a new background layer takes the next bitmap slot, so
 					// its index is the count minus one; growing the count reallocates the bitmap
 					// array, so slots must be claimed before any rendering fills them.
-					rD.BitmapCount++;
-					this.index = rD.BitmapCount - 1;
+					document.BitmapCount++;
+					this.index = document.BitmapCount - 1;
 				}
 			}
 		}
 
-		internal SvgGroup(FilterDefinition g, SvgGroup nD, float k)
+		internal SvgGroup(FilterDefinition filter, SvgGroup parent, float fontSize)
 		{
-			this.filter = g;
-			this.fontSize = k;
+			this.filter = filter;
+			this.fontSize = fontSize;
 
-			if (nD != null)
+			if (parent != null)
 			{
-				if (!String.IsNullOrEmpty(nD.Index))
+				if (!String.IsNullOrEmpty(parent.Opacity))
 				{
-					this.opacity = nD.Index;
+					this.opacity = parent.Opacity;
 				}
 
-				this.index = ((SvgElement)nD).Index;
+				this.index = parent.Index;
 			}
 		}
 
 		/// <summary>
-		/// On a group, Index holds the opacity text, while the base Index inherited from SvgElement
-		/// is the background bitmap slot; the casts to SvgElement elsewhere select the slot.
+		/// The opacity text of the group; Index is its background bitmap slot.
 		/// </summary>
-		internal String Index
+		internal String Opacity
 		{
 			get { return this.opacity; }
 			// The setter trims the value, so assigning null throws.

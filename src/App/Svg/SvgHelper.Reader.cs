@@ -95,7 +95,7 @@ namespace App.Svg
 					{
 						child = new SvgGroup(filter, group, fontSize);
 						if (element.HasAttribute("opacity"))
-							child.Index = element.GetAttribute("opacity");
+							child.Opacity = element.GetAttribute("opacity");
 					}
 					else
 						child = new SvgGroup(element, group, fontSize, document);
@@ -116,7 +116,6 @@ namespace App.Svg
 					if (shape == null)
 						continue;
 
-					// DrawPath fills with the Stroke slot and strokes with the Fill slot.
 					StrokePaint stroke = StyleParser.ParseColor(style.Stroke.Color) != null ?
 						new StrokePaint(style.Stroke, style.Font.FontSize) : null;
 					SvgPath path = new SvgPath(shape, Combine(element, transforms), stroke,
