@@ -335,9 +335,9 @@ namespace NorvoZo
 
 			if (m_hMetafile != IntPtr.Zero)
 			{
-				global::Svg.SvgEmfConverter wmf = new global::Svg.SvgEmfConverter();
+				global::Svg.SvgEmfConverter converter = new global::Svg.SvgEmfConverter();
 
-				svg = wmf.ConvertToSvg(m_hMetafile, m_fltDPI);
+				svg = converter.ConvertToSvg(m_hMetafile, m_fltDPI);
 			}
 		}
 

@@ -28,14 +28,14 @@ namespace App.Svg
 		/// <param name="value">The string representation of the value.</param>
 		internal Angle(string value)
 		{
-			var operators = StyleParser.SplitValue(value.Trim());
-			float.TryParse(operators[0], NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+			var tokens = StyleParser.SplitValue(value.Trim());
+			float.TryParse(tokens[0], NumberStyles.Float, CultureInfo.InvariantCulture, out number);
 
 			unit = AngleUnit.Unspecified;
 
-			if (operators.Length == 2)
+			if (tokens.Length == 2)
 			{
-				switch (operators[1])
+				switch (tokens[1])
 				{
 					case "deg":
 						unit = AngleUnit.Degrees;
@@ -47,7 +47,7 @@ namespace App.Svg
 						unit = AngleUnit.Radians;
 						break;
 					default:
-						throw new NotSupportedException(operators[1]);
+						throw new NotSupportedException(tokens[1]);
 				}
 			}
 		}

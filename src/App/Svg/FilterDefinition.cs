@@ -44,8 +44,8 @@ namespace App.Svg
 			XmlAttribute xaFilterUnits = node.Attributes["filterUnits"];
 			// Only a missing attribute or the exact value objectBoundingBox selects bounding-box
 			// units. Any other value selects user space.
-			m_bObjectBoundingBox = (xaFilterUnits == null || 
-				xaFilterUnits.Value == "objectBoundingBox") ? true : false;
+			m_bObjectBoundingBox = xaFilterUnits == null || 
+				xaFilterUnits.Value == "objectBoundingBox";
 
 			XmlAttribute xaX = node.Attributes["x"];
 			// Missing region attributes take the defaults -10% and 120%, so the region reaches one

@@ -72,11 +72,11 @@ namespace App.Svg
 		/// <param name="value">The string representation of the value.</param>
 		internal Length(string value)
 		{
-			var operators = StyleParser.SplitValue(value.Trim());
-			float.TryParse(operators[0], NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+			var tokens = StyleParser.SplitValue(value.Trim());
+			float.TryParse(tokens[0], NumberStyles.Float, CultureInfo.InvariantCulture, out number);
 
 			unit = LengthUnit.Px;
-			this.ParseUnit(operators);
+			this.ParseUnit(tokens);
 		}
 
 		/// <summary>

@@ -353,15 +353,15 @@ namespace App.Svg
 		/// </summary>
 		/// <param name="brush">The <see cref="Brush"/> object to use in rendering.</param>
 		/// <param name="size">The <i><see cref="SizeF" /></i> structure to compute the proportion.</param>
-		/// <param name="pitch">The <i><see cref="float" /></i> structure to compute the diagonal length of the viewport.</param>
-		internal Pen CreatePen(Brush brush, SizeF size, float pitch)
+		/// <param name="fontSize">The font size that em and ex widths refer to.</param>
+		internal Pen CreatePen(Brush brush, SizeF size, float fontSize)
 		{
 			var strokeColor = StyleParser.ParseColor(this.color);
 
 			if (strokeColor != null)
 			{
 				var lengthX = new Length(this.width);
-				var pen = new Pen(brush, SvgHelper.ToPixels(lengthX, size.Width, pitch));
+				var pen = new Pen(brush, SvgHelper.ToPixels(lengthX, size.Width, fontSize));
 
 				pen.MiterLimit = StyleParser.ParseFloat(this.miterLimit);
 				pen.LineJoin = StyleParser.ParseLineJoin(this.join);
@@ -386,8 +386,8 @@ namespace App.Svg
 		/// Creates a SVG colored pen from the current structure.
 		/// </summary>
 		/// <param name="size">The <i><see cref="SizeF" /></i> structure to compute the proportion.</param>
-		/// <param name="pitch">The <i><see cref="float" /></i> structure to compute the diagonal length of the viewport.</param>
-		internal Pen CreatePen(SizeF size, float pitch)
+		/// <param name="fontSize">The font size that em and ex widths refer to.</param>
+		internal Pen CreatePen(SizeF size, float fontSize)
 		{
 			var strokeColor = StyleParser.ParseColor(this.color);
 
@@ -405,7 +405,7 @@ namespace App.Svg
 					);
 				}
 
-				var pen = new Pen(penColor, SvgHelper.ToPixels(lengthX, size.Width, pitch));
+				var pen = new Pen(penColor, SvgHelper.ToPixels(lengthX, size.Width, fontSize));
 
 				pen.MiterLimit = StyleParser.ParseFloat(this.miterLimit);
 				pen.LineJoin = StyleParser.ParseLineJoin(this.join);
