@@ -22,9 +22,9 @@ namespace Svg
 		private Color fillColor;
 
 		/// <summary>
-		/// Specifies whether the color set by <see cref="SetFillColor" /> should be used.
+		/// Specifies whether the color set by <see cref="SetTextColor" /> should be used.
 		/// </summary>
-		private bool usesFill;
+		private bool usesTextColor;
 
 		/// <summary>
 		/// Color for filling dynamic text in the EMF canvas.
@@ -94,15 +94,15 @@ namespace Svg
 		}
 
 		/// <summary>
-		/// Gets or sets the value indicating whether the color set by <see cref="SetFillColor" /> is used.
+		/// Gets or sets the value indicating whether the color set by <see cref="SetTextColor" /> is used.
 		/// </summary>
 		/// <value>
 		///   <c>true</c> if that color is used; otherwise, <c>false</c>.
 		/// </value>
-		internal bool UsesFill
+		internal bool UsesTextColor
 		{
-			get { return usesFill; }
-			set { usesFill = value; }
+			get { return usesTextColor; }
+			set { usesTextColor = value; }
 		}
 
 		/// <summary>
@@ -162,15 +162,15 @@ namespace Svg
 		}
 
 		/// <summary>
-		/// Registers SVG colored brush.
+		/// Sets the text color.
 		/// </summary>
 		/// <param name="emfDataPointer">Pointer to EMF data block in memory.</param>
-		internal void SetFillColor(nint emfDataPointer)
+		internal void SetTextColor(nint emfDataPointer)
 		{
 			var record = (ColorRecord)Marshal.PtrToStructure(emfDataPointer, typeof(ColorRecord));
 
 			textColor = record.Color.ToColor();
-			usesFill = true;
+			usesTextColor = true;
 		}
 
 		/// <summary>
@@ -206,7 +206,7 @@ namespace Svg
 				{
 					fillColor = (Color)obj.Value;
 					selectedBrush = (int)index;
-					usesFill = false;
+					usesTextColor = false;
 				}
 			}
 		}
@@ -272,13 +272,13 @@ namespace Svg
 		{
 			var strAppend = new StringBuilder("fill=\"rgb(");
 
-			var colorMer = this.usesFill ? this.textColor : this.fillColor;
+			var colorMer = this.usesTextColor ? this.textColor : this.fillColor;
 			strAppend.Append(colorMer.R.ToString() + ","
 				+ colorMer.G.ToString() + ","
 				+ colorMer.B.ToString() + ")\""
 			);
 
-			if (!usesFill && colorMer.A < 255)
+			if (!usesTextColor && colorMer.A < 255)
 			{
 				strAppend.Append(" fill-opacity=\""
 					+ (colorMer.A / 255.0f).ToString(new CultureInfo("en-US"))
@@ -297,7 +297,7 @@ namespace Svg
 		{
 			var strAppend = new StringBuilder("style=\"fill:rgb(");
 
-			var colorMer = this.usesFill ? this.textColor : this.fillColor;
+			var colorMer = this.usesTextColor ? this.textColor : this.fillColor;
 
 			strAppend.Append(colorMer.R.ToString() + ","
 				+ colorMer.G.ToString() + ","

@@ -98,7 +98,7 @@ namespace Svg
                     renderState.AddBrush(data);
                     break;
                 case EmfPlusRecordType.EmfSetTextColor:
-                    renderState.SetFillColor(data);
+                    renderState.SetTextColor(data);
                     break;
                 case EmfPlusRecordType.EmfModifyWorldTransform:
                     renderState.ApplyWorldTransform(data, type);
@@ -211,7 +211,7 @@ namespace Svg
             {
                 // The current clip path is archived into the defs list and a fresh one takes the
                 // next id, so elements drawn earlier keep their clipping.
-                if (!possibleStatic || !state.UsesFill)
+                if (!possibleStatic || !state.UsesTextColor)
                 {
                     drawingCache.Add(clipPath);
                     clipPath = new ClipPath(drawingCache.Count);

@@ -41,7 +41,7 @@ namespace Svg
 
             point = point.Scale(state.WorldScale);
             group.origin = point.ToPointF();
-            currentElement = new ShapeElement(origin); state.UsesFill = true;
+            currentElement = new ShapeElement(origin); state.UsesTextColor = true;
         }
 
         internal void BeginPath()
@@ -108,7 +108,7 @@ namespace Svg
                 markup.Add(elementMarkup);
             }
 
-            state.UsesFill = false;
+            state.UsesTextColor = false;
             style = state.ToSvgStyleAttribute();
         }
 
