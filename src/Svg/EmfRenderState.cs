@@ -133,22 +133,22 @@ namespace Svg
 		/// Registers a brush whose alpha value is derived from a monochrome bitmap.
 		/// </summary>
 		/// <param name="emfDataPointer">Pointer to EMF data block in memory.</param>
-		internal void ApplyBitmapMask(IntPtr emfDataPointer)
+		internal void AddPatternBrush(IntPtr emfDataPointer)
 		{
-			var bitmap = (PolygonRecord)Marshal.PtrToStructure(emfDataPointer, typeof(PolygonRecord));
+			var brushRecord = (PolygonRecord)Marshal.PtrToStructure(emfDataPointer, typeof(PolygonRecord));
 			const int width = 1;
 			const int recordHeaderSize = 0x00000008;
 
 			var info = (LogPenRecord)Marshal.PtrToStructure(
-				emfDataPointer + (int)bitmap.Count - recordHeaderSize, typeof(LogPenRecord)
+				emfDataPointer + (int)brushRecord.BmiOffset - recordHeaderSize, typeof(LogPenRecord)
 			);
 			var counter = 0;
 
-			if (info.Pen == PenStyle.Dash)
+			if (info.BitCount == PenStyle.Dash)
 			{
-				var alignedWidth = ((int)info.Width * (ushort)info.Pen + 31 & ~31) >> 3;
-				var pixel = emfDataPointer + (int)bitmap.Offset - recordHeaderSize;
-				for (var h = 0; h < bitmap.Reserved; h += alignedWidth)
+				var alignedWidth = (info.Width * (ushort)info.BitCount + 31 & ~31) >> 3;
+				var pixel = emfDataPointer + (int)brushRecord.BitsOffset - recordHeaderSize;
+				for (var h = 0; h < brushRecord.BitsSize; h += alignedWidth)
 				{
 					var bits = (byte)Marshal.PtrToStructure(pixel + h * width, typeof(byte));
 					for (var w = 0; w < info.Width; w++)
@@ -157,7 +157,7 @@ namespace Svg
 							counter++;
 					}
 				}
-				AddAlphaBrush(bitmap.Bounds, (short)Math.Min(255.0, 256.0 - ((double)counter / (info.Width * info.Height)) * 256));
+				AddAlphaBrush(brushRecord.BrushIndex, (short)Math.Min(255.0, 256.0 - ((double)counter / (info.Width * info.Height)) * 256));
 			}
 		}
 
@@ -313,9 +313,9 @@ namespace Svg
 		/// <summary>
 		/// Registers a uniform brush SVG <i>solid-color</i> element.
 		/// </summary>
-		/// <param name="bitmapDataPointer">Bitmap image index number in the EMF+ store.</param>
+		/// <param name="brushIndex">Index of the brush to register.</param>
 		/// <param name="colorAlpha">An alpha value.</param>
-		private void AddAlphaBrush(uint bitmapDataPointer, short colorAlpha)
+		private void AddAlphaBrush(uint brushIndex, short colorAlpha)
 		{
 			// Register brush with alpha channel
 			if (selectedBrush != -1)
@@ -328,7 +328,7 @@ namespace Svg
 					{
 						var sourceColor = (Color)obj.Value;
 
-						objects.Add(bitmapDataPointer,
+						objects.Add(brushIndex,
 							new BrushEntry(Color.FromArgb(colorAlpha, sourceColor), BrushEntry.BrushKind.Solid)
 						);
 					}

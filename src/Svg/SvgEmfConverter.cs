@@ -86,7 +86,7 @@ namespace Svg
                     renderState.ComputeBounds(data);
                     break;
                 case EmfPlusRecordType.EmfCreateDibPatternBrushPt:
-                    renderState.ApplyBitmapMask(data);
+                    renderState.AddPatternBrush(data);
                     break;
                 case EmfPlusRecordType.EmfSelectObject:
                     renderState.SelectBrush(data);

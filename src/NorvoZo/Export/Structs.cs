@@ -435,12 +435,12 @@ namespace NorvoZo.Export
 		[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
 		internal struct PolygonRecord
 		{
-			internal UInt32 Bounds;
+			internal UInt32 BrushIndex;
 			internal FillMode Mode;
-			internal UInt32 Count;
+			internal UInt32 BmiOffset;
 			internal UInt32 Length;
-			internal UInt32 Offset;
-			internal UInt32 Reserved;
+			internal UInt32 BitsOffset;
+			internal UInt32 BitsSize;
 		}
 
 		internal enum PenStyle : ushort
@@ -461,7 +461,7 @@ namespace NorvoZo.Export
 			internal Int32 Width;
 			internal Int32 Height;
 			internal UInt16 Flags;
-			internal PenStyle Pen;
+			internal PenStyle BitCount;
 			internal UInt32 Color;
 			internal UInt32 Brush;
 			internal Int32 X;
