@@ -126,7 +126,7 @@ namespace Svg
 		internal void ComputeBounds(nint emfDataPointer)
 		{
 			var record = (FrameRecord)Marshal.PtrToStructure(emfDataPointer, typeof(FrameRecord));
-			bounds = record.Bitmap.Bounds.Scale(this.worldScale).Normalize();
+			bounds = record.Header.Bounds.Scale(this.worldScale).Normalize();
 		}
 
 		/// <summary>
@@ -182,9 +182,9 @@ namespace Svg
 			var record = (PenRecord)Marshal.PtrToStructure(emfDataPointer, typeof(PenRecord));
 
 			// EmfPlusBrushTypeSolidColor
-			if (record.Data.Class == 0)
+			if (record.Data.Style == 0)
 			{
-				objects.Add(record.Size,
+				objects.Add(record.BrushIndex,
 					new BrushEntry(record.Data.Color.ToColor(), BrushEntry.BrushKind.Solid)
 				);
 			}

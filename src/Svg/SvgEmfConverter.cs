@@ -196,7 +196,7 @@ namespace Svg
                 int availableRects = (lenEmfRect - Marshal.SizeOf(typeof(Structs.DrawRecord))) / rectSize;
                 // The count is capped by the bytes actually present, so a header claiming 10
                 // rectangles with room for 3 reads only 3.
-                int rectCount = (int)Math.Min(drawRecord.Nested.Extent.Width, (uint)availableRects);
+                int rectCount = (int)Math.Min(drawRecord.Nested.Extent.CountRects, (uint)availableRects);
                 clipRegions = new ClipRegion[rectCount];
                 for (int i = 0; i < clipRegions.Length; i++)
                 {
@@ -241,8 +241,8 @@ namespace Svg
         void ProcessEmfGdiComment(IntPtr ptrEmfRect)
         {
 			Structs.PathRecord emrGdiComment = (Structs.PathRecord)Marshal.PtrToStructure(ptrEmfRect, typeof(Structs.PathRecord));
-			// Comments of any other length are ignored entirely.
-			if (emrGdiComment.Length != 21592u)
+			// Comments with any other identifier are ignored entirely.
+			if (emrGdiComment.Identifier != 21592u)
 			{
 				return;
 			}

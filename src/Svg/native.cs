@@ -561,7 +561,7 @@ namespace Svg
             var bounds = context.Bounds;
             var extent = context.Extent;
 
-            switch (context.Color)
+            switch (context.RasterOperation)
             {
                 case NorvoZo.Export.Structs.NamedColor.Color15: this.AddRect(state, extent); break;
                 case NorvoZo.Export.Structs.NamedColor.Color16: this.AddRect(state, bounds); break;
@@ -586,7 +586,7 @@ namespace Svg
 
             int pointSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(NorvoZo.
               Export.Structs.ShortPoint));
-            PointF[] points = new PointF[(int)frame.Size];
+            PointF[] points = new PointF[(int)frame.PointCount];
 
             System.IntPtr pointsPtr = record + System.Runtime.InteropServices.Marshal.SizeOf(typeof(NorvoZo.
               Export.Structs.FrameInfo));
@@ -607,7 +607,7 @@ namespace Svg
              System.Runtime.InteropServices.Marshal.PtrToStructure(record,
              typeof(NorvoZo.Export.Structs.PathBounds));
 
-            int[] counts = new int[(int)pathBounds.Start];
+            int[] counts = new int[(int)pathBounds.PolygonCount];
             System.IntPtr countsPtr = record + System.Runtime.InteropServices.Marshal.SizeOf(typeof(NorvoZo.
               Export.Structs.IntRect)) + 8;
 
@@ -616,7 +616,7 @@ namespace Svg
                 counts[i] = System.Runtime.InteropServices.Marshal.ReadInt32(countsPtr, i * 4);
             }
 
-            PointF[] points = new PointF[(int)pathBounds.End];
+            PointF[] points = new PointF[(int)pathBounds.PointCount];
 
             System.IntPtr pointsPtr = countsPtr + (counts.Length * 4);
 

@@ -256,18 +256,18 @@ namespace NorvoZo.Export
 		[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
 		internal struct PenData
 		{
-			internal ObjectClass Class;
+			internal ObjectClass Style;
 			internal RgbColor Color;
-			internal SelectKind Kind;
+			internal SelectKind Hatch;
 		}
 
 		/// <summary>
-		/// Size comes before the payload, so the payload starts four bytes into the record.
+		/// BrushIndex comes before the payload, so the payload starts four bytes into the record.
 		/// </summary>
 		[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
 		internal struct PenRecord
 		{
-			internal UInt32 Size;
+			internal UInt32 BrushIndex;
 			internal PenData Data;
 		}
 
@@ -369,9 +369,9 @@ namespace NorvoZo.Export
 		{
 			internal IntRect Bounds;
 			internal IntBox Extent;
-			internal NamedColor Color;
-			internal Int32 Mode;
-			internal Int32 Rop;
+			internal NamedColor RasterOperation;
+			internal Int32 XSrc;
+			internal Int32 YSrc;
 			internal TransformMatrix Transform;
 			internal RgbColor Background;
 			internal UInt32 Stage;
@@ -384,7 +384,7 @@ namespace NorvoZo.Export
 		[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
 		internal struct FrameRecord
 		{
-			internal BitmapRecord Bitmap;
+			internal BitmapRecord Header;
 		}
 
 		[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
@@ -420,8 +420,8 @@ namespace NorvoZo.Export
 		[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
 		internal struct PathRecord
 		{
-			internal UInt32 Flags;
-			internal UInt32 Length;
+			internal UInt32 DataSize;
+			internal UInt32 Identifier;
 			internal PathOperation Operation;
 		}
 
@@ -488,15 +488,15 @@ namespace NorvoZo.Export
 		internal struct PathBounds
 		{
 			internal IntRect Bounds;
-			internal UInt32 Start;
-			internal UInt32 End;
+			internal UInt32 PolygonCount;
+			internal UInt32 PointCount;
 		}
 
 		[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
 		internal struct FrameInfo
 		{
 			internal IntRect Bounds;
-			internal UInt32 Size;
+			internal UInt32 PointCount;
 		}
 
 		/// <summary>
@@ -512,7 +512,7 @@ namespace NorvoZo.Export
 		}
 
 		/// <summary>
-		/// Nested.Extent.Width is used as the rectangle count of a clip region record.
+		/// Nested.Extent.CountRects is used as the rectangle count of a clip region record.
 		/// </summary>
 		[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
 		internal struct DrawRecord
@@ -531,10 +531,10 @@ namespace NorvoZo.Export
 		[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
 		internal struct ExtentRecord
 		{
-			internal UInt32 X;
-			internal UInt32 Y;
-			internal UInt32 Width;
-			internal UInt32 Height;
+			internal UInt32 Size;
+			internal UInt32 Type;
+			internal UInt32 CountRects;
+			internal UInt32 RgnSize;
 			internal IntRect Bounds;
 		}
 	}
