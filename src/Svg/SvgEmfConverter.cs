@@ -19,12 +19,12 @@ namespace Svg
         #region properties
         internal Dictionary<Int32, DrawingElement> DrawingElementsById
         {
-            get { return amOriginalPaths; }
+            get { return elementsByHash; }
         }
 
         internal Dictionary<string, DrawingElement> DrawingElementsByName
         {
-            get { return amOriginalLines; }
+            get { return elementsById; }
         }
 
         internal SvgGroup CurrentGroup
@@ -40,19 +40,19 @@ namespace Svg
            Int32 nObj,
            IntPtr lpClientData);
 
-        float anScale;
+        float scale;
 
         #region public methods
-        internal string ConvertToSvg(IntPtr ahMetafileDescription, float ahMetafileSizeInTwips)
+        internal string ConvertToSvg(IntPtr metafileHandle, float dpi)
         {
-            // 1440 twips make one inch, so a size of 2880 twips gives a scale of 2.
-            anScale = ahMetafileSizeInTwips / 1440;
+            // The scale is dpi / 1440, so a dpi of 2880 gives a scale of 2.
+            scale = dpi / 1440;
             // Records are delivered synchronously to ProcessRecord, so all state is filled in
             // before ToString runs.
-            EnumEnhMetaFile(IntPtr.Zero, ahMetafileDescription, new EnumProc(ProcessRecord), IntPtr.Zero, IntPtr.Zero);
+            EnumEnhMetaFile(IntPtr.Zero, metafileHandle, new EnumProc(ProcessRecord), IntPtr.Zero, IntPtr.Zero);
             // The clip path still active at the end is written with the archived ones.
             if (clipPath.ID != null)
-                drawingCache.Add(clipPath);
+                clipPaths.Add(clipPath);
 
             return this.ToString();
         }
@@ -61,17 +61,17 @@ namespace Svg
         #region handle incoming records and store them locally
         Int32 ProcessRecord(IntPtr hdc, IntPtr lpht, IntPtr hMetaRecord, Int32 nObj, IntPtr lpClientData)
         {
-            IntPtr value = IntPtr.Zero;
+            IntPtr data = IntPtr.Zero;
             Structs.RecordHeader record = (Structs.RecordHeader)Marshal.PtrToStructure(hMetaRecord, typeof(Structs.RecordHeader));
 
             // A record of exactly 8 bytes has only a header, so data stays IntPtr.Zero and
             // handlers must not read from it.
             if (record.Size != 8)
-                value = hMetaRecord + Marshal.SizeOf(typeof(Structs.RecordHeader));
+                data = hMetaRecord + Marshal.SizeOf(typeof(Structs.RecordHeader));
 
             // The header's 8 bytes are subtracted so handlers get the payload length only;
             // returning 0 stops the enumeration.
-            if (ProcessEmfRecord((EmfPlusRecordType)record.Type, 0, (int)record.Size - 8, value, null) == false)
+            if (!ProcessEmfRecord((EmfPlusRecordType)record.Type, 0, (int)record.Size - 8, data, null))
                 return 0;
 
             return 1;
@@ -188,8 +188,8 @@ namespace Svg
 
             ClipRegion[] clipRegions = null;
             // A payload no larger than the header struct carries no rectangles.
-            bool possibleStatic = lenEmfRect <= Marshal.SizeOf(typeof(Structs.DrawRecord));
-            if (!possibleStatic)
+            bool hasNoRects = lenEmfRect <= Marshal.SizeOf(typeof(Structs.DrawRecord));
+            if (!hasNoRects)
             {
                 IntPtr elementPtr = ptrEmfRect + Marshal.SizeOf(typeof(Structs.DrawRecord));
                 int rectSize = Marshal.SizeOf(typeof(Structs.IntRect));
@@ -211,15 +211,15 @@ namespace Svg
             {
                 // The current clip path is archived into the defs list and a fresh one takes the
                 // next id, so elements drawn earlier keep their clipping.
-                if (!possibleStatic || !state.UsesTextColor)
+                if (!hasNoRects || !state.UsesTextColor)
                 {
-                    drawingCache.Add(clipPath);
-                    clipPath = new ClipPath(drawingCache.Count);
+                    clipPaths.Add(clipPath);
+                    clipPath = new ClipPath(clipPaths.Count);
                 }
             }
 
             // Regions are added after any replacement, so they go to the new clip path.
-            if (!possibleStatic && clipRegions.Length > 0)
+            if (!hasNoRects && clipRegions.Length > 0)
                 clipPath.AddRegions(clipRegions);
         }
 
@@ -234,7 +234,7 @@ namespace Svg
                 // Once a bitmap is drawn, later exclusion rectangles no longer extend this clip
                 // path.
                 clipPath.IsVisible = false;
-                entryPointBackLog.Add(shape);
+                elements.Add(shape);
             }
         }
 
@@ -272,32 +272,30 @@ namespace Svg
 		void ProcessEmfPlusBeginGroup()
         {
             // Group ids start at 0 because the counter begins at -1.
-            groups++;
-            currentGroup = new SvgGroup(groups, this);
+            groupIndex++;
+            currentGroup = new SvgGroup(groupIndex, this);
         }
 
         void ProcessEmfPlusEndGroup()
         {
             // The group is queued when it ends, so output order follows group ends, not starts.
-            entryPointBackLog.Add(currentGroup);
+            elements.Add(currentGroup);
         }
         #endregion
 
         #region output generation(SVG)
         public override string ToString()
         {
-            string ns = "";
-
             StringBuilder sb = new StringBuilder(
                 "<svg xmlns=" + '"' + "http://www.w3.org/2000/svg" + '"' + 
-			        " xmlns:xlink=" + '"' + "http://www.w3.org/1999/xlink" + '"' + ns + ">");
+			        " xmlns:xlink=" + '"' + "http://www.w3.org/1999/xlink" + '"' + ">");
             // Numbers are written with a fixed culture so the decimal separator is always a dot.
-            sb.Append("<g " + "transform=" + '"' + "scale(" + anScale.ToString(SvgWriter.UsCulture) + ")" + '"' + ">");
+            sb.Append("<g " + "transform=" + '"' + "scale(" + scale.ToString(SvgWriter.UsCulture) + ")" + '"' + ">");
             // clip operations
-            if (drawingCache.Count > 0)
+            if (clipPaths.Count > 0)
             {
                 sb.Append("<defs>");
-                foreach (var it in drawingCache)
+                foreach (var it in clipPaths)
                 {
                     string svgString = it.ToString();
 					if ( null != svgString)
@@ -307,7 +305,7 @@ namespace Svg
             }
 
             string activeClipPathID = null;
-            foreach (var it in entryPointBackLog)
+            foreach (var it in elements)
             {
                 // Consecutive elements sharing a clip path are wrapped in a single group; a change
                 // closes the previous group first.
@@ -339,14 +337,14 @@ namespace Svg
         #region fields
         ClipPath clipPath = new ClipPath(0);
 
-        Int32 groups = -1;
+        Int32 groupIndex = -1;
 
-		List<SVGElement> entryPointBackLog = new List<SVGElement>();
+		List<SVGElement> elements = new List<SVGElement>();
 
-		List<ClipPath> drawingCache = new List<ClipPath>();
+		List<ClipPath> clipPaths = new List<ClipPath>();
 
-        Dictionary<Int32, DrawingElement> amOriginalPaths = new Dictionary<int, DrawingElement>();
-        Dictionary<string, DrawingElement> amOriginalLines = new Dictionary<string, DrawingElement>();
+        Dictionary<Int32, DrawingElement> elementsByHash = new Dictionary<int, DrawingElement>();
+        Dictionary<string, DrawingElement> elementsById = new Dictionary<string, DrawingElement>();
         EmfRenderState renderState = new EmfRenderState();
 
         SvgGroup currentGroup;
