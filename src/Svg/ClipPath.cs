@@ -32,7 +32,7 @@ namespace Svg
 		/// <summary>
 		/// Specifies whether regions have been added to this <see cref="ClipPath" /> object.
 		/// </summary>
-		private bool isReferenced;
+		private bool hasRegions;
 
 		/// <summary>
 		/// The <i>id</i> attribute of the current structure.
@@ -57,7 +57,7 @@ namespace Svg
 		{
 			get
 			{
-				if (isReferenced)
+				if (hasRegions)
 					return id;
 
 				return null;
@@ -96,7 +96,7 @@ namespace Svg
 		/// <param name="rectangles">The regions to be added to the array.</param>
 		internal void AddRegions(params ClipRegion[] rectangles)
 		{
-			isReferenced = true;
+			hasRegions = true;
 			regions.AddRange(rectangles);
 		}
 

@@ -22,10 +22,10 @@ namespace Svg
 		/// Initializes a new instance of the <see cref="ClipRegion" /> class.
 		/// </summary>
 		/// <param name="rectangle">The clipping rectangle.</param>
-		/// <param name="clipOptions">Specifies the kind of the region.</param>
-		internal ClipRegion(RectangleF rectangle, ClipRegion.RegionKind clipOptions)
+		/// <param name="kind">Specifies the kind of the region.</param>
+		internal ClipRegion(RectangleF rectangle, ClipRegion.RegionKind kind)
 		{
-			this.kind = clipOptions;
+			this.kind = kind;
 			bounds = rectangle;
 		}
 

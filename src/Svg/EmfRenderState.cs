@@ -142,7 +142,7 @@ namespace Svg
 			var info = (LogPenRecord)Marshal.PtrToStructure(
 				emfDataPointer + (int)brushRecord.BmiOffset - recordHeaderSize, typeof(LogPenRecord)
 			);
-			var counter = 0;
+			var setBitCount = 0;
 
 			if (info.BitCount == PenStyle.Dash)
 			{
@@ -154,10 +154,10 @@ namespace Svg
 					for (var w = 0; w < info.Width; w++)
 					{
 						if ((bits & (1 << w)) > 0)
-							counter++;
+							setBitCount++;
 					}
 				}
-				AddAlphaBrush(brushRecord.BrushIndex, (short)Math.Min(255.0, 256.0 - ((double)counter / (info.Width * info.Height)) * 256));
+				AddAlphaBrush(brushRecord.BrushIndex, (short)Math.Min(255.0, 256.0 - ((double)setBitCount / (info.Width * info.Height)) * 256));
 			}
 		}
 

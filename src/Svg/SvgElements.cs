@@ -33,14 +33,12 @@ namespace Svg
             var pointPtr = record + System.Runtime.InteropServices.Marshal.
               SizeOf(typeof(NorvoZo.Export.Structs.PathRecord));
 
-            var group = this;
-
             var point = (NorvoZo.Export.Structs.IntPoint)
              System.Runtime.InteropServices.Marshal.PtrToStructure(pointPtr,
              typeof(NorvoZo.Export.Structs.IntPoint));
 
             point = point.Scale(state.WorldScale);
-            group.origin = point.ToPointF();
+            origin = point.ToPointF();
             currentElement = new ShapeElement(origin); state.UsesTextColor = true;
         }
 
