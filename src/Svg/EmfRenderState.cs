@@ -272,16 +272,16 @@ namespace Svg
 		{
 			var strAppend = new StringBuilder("fill=\"rgb(");
 
-			var colorMer = this.usesTextColor ? this.textColor : this.fillColor;
-			strAppend.Append(colorMer.R.ToString() + ","
-				+ colorMer.G.ToString() + ","
-				+ colorMer.B.ToString() + ")\""
+			var color = this.usesTextColor ? this.textColor : this.fillColor;
+			strAppend.Append(color.R.ToString() + ","
+				+ color.G.ToString() + ","
+				+ color.B.ToString() + ")\""
 			);
 
-			if (!usesTextColor && colorMer.A < 255)
+			if (!usesTextColor && color.A < 255)
 			{
 				strAppend.Append(" fill-opacity=\""
-					+ (colorMer.A / 255.0f).ToString(new CultureInfo("en-US"))
+					+ (color.A / 255.0f).ToString(new CultureInfo("en-US"))
 					+ "\""
 				);
 			}
@@ -297,11 +297,11 @@ namespace Svg
 		{
 			var strAppend = new StringBuilder("style=\"fill:rgb(");
 
-			var colorMer = this.usesTextColor ? this.textColor : this.fillColor;
+			var color = this.usesTextColor ? this.textColor : this.fillColor;
 
-			strAppend.Append(colorMer.R.ToString() + ","
-				+ colorMer.G.ToString() + ","
-				+ colorMer.B.ToString() + ")\""
+			strAppend.Append(color.R.ToString() + ","
+				+ color.G.ToString() + ","
+				+ color.B.ToString() + ")\""
 			);
 
 			return strAppend.ToString();
